@@ -1,0 +1,73 @@
+using Microsoft.Extensions.Hosting;
+using BelneVan.Adem.Agents.Core;
+
+namespace GlobalProtectAutonomousDEM;
+
+/// <summary>
+/// Owns the tray icon and runs the host on a background task; the static Instance lets the
+/// analytics client close the app.
+/// </summary>
+internal class SystemTrayApplicationContext : ApplicationContext
+{
+    private readonly NotifyIcon trayIcon;
+    private readonly CancellationTokenSource tokenSource;
+    public static SystemTrayApplicationContext? Instance;
+
+    internal SystemTrayApplicationContext(IHost host)
+    {
+        tokenSource = new CancellationTokenSource();
+        var stoppingToken = tokenSource.Token;
+
+        var menu = new ContextMenuStrip()
+        {
+            Items =
+            {
+                new ToolStripMenuItem("Launch", null, OnLaunch),
+                new ToolStripMenuItem("Exit", null, OnExit),
+            }
+        };
+
+        trayIcon = new NotifyIcon
+        {
+            ContextMenuStrip = menu,
+            Icon = Resource.AppIcon,
+            Text = "GlobalProtect Autonomous DEM",
+            Visible = true
+        };
+
+        // The host runs off the UI thread so that Application.Run keeps pumping messages; Instance
+        // is set only after this, so an exit request that arrives earlier is ignored.
+        Task.Run(async () => await Run(host, stoppingToken), stoppingToken);
+        Instance = this;
+    }
+
+    private async Task Run(IHost host, CancellationToken stoppingToken)
+    {
+        await host.RunAsync(stoppingToken);
+    }
+
+    private void OnLaunch(object? sender, EventArgs e)
+    {
+        // The environment is built again rather than taken from the host, which gives the same
+        // path because the input is the same.
+        var exe = ExecutionEnvironment.FromConfiguration();
+        ShellExecutor.StartAndForget(exe.SelfServePath, Array.Empty<string>());
+    }
+
+    private void OnExit(object? sender, EventArgs e)
+    {
+        Exit();
+    }
+
+    public void Exit()
+    {
+        // The icon is hidden first so it does not stay in the tray after the process ends.
+        trayIcon.Visible = false;
+        tokenSource.Cancel();
+        // Blocks the calling thread for 2.5 s so the host can shut down before the token source is
+        // disposed and the message loop ends.
+        Thread.Sleep(2500);
+        tokenSource.Dispose();
+        Application.Exit();
+    }
+}

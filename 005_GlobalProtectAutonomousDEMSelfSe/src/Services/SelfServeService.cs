@@ -1,0 +1,75 @@
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+using BelneVan.Adem.Agents.Core;
+using System;
+using BelneVan.Adem.Agents.SelfServe;
+
+namespace GlobalProtectAutonomousDEMSelfServe.Services;
+
+/// <summary>
+/// Hosts the three background monitors and restarts them all together, 10 seconds after any of them
+/// fails.
+/// </summary>
+internal sealed class SelfServeService : BackgroundService
+{
+	private const string Name = "Self-Serve-Service";
+	private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(10);
+
+	private ILogger Logger { get; }
+
+	private ArgumentServer ArgumentServer { get; }
+
+	private AnalyticsProcessClient Analytics { get; }
+
+	private SignificantEventMonitor SignificantEventMonitor { get; }
+
+	public SelfServeService(ILogger<SelfServeService> logger, ArgumentServer argumentServer, AnalyticsProcessClient analytics, SignificantEventMonitor significantEventMonitor, RuntimeSettings runtimeSettings)
+	{
+		Logger = logger;
+		ArgumentServer = argumentServer;
+		Analytics = analytics;
+		SignificantEventMonitor = significantEventMonitor;
+
+		var registryStore = new RegistryStore(runtimeSettings.RegistryHive);
+	}
+
+	protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+	{
+		var counter = RetryCounter.Constant(RetryDelay);
+
+		while (true)
+		{
+			stoppingToken.ThrowIfCancellationRequested();
+
+			await counter.CheckDelay(stoppingToken);
+
+			try
+			{
+				// All three loops start before the await, so they run at the same time instead of
+				// one after another.
+				var argTask = ArgumentServer.Run(stoppingToken);
+				var analyticsTask = Analytics.Run(stoppingToken);
+				var significantEventsTask = SignificantEventMonitor.Run(stoppingToken);
+
+				// WhenAll waits for all three to finish and then rethrows the first failure, so a
+				// fault in one triggers a restart of all.
+				await Task.WhenAll(argTask, analyticsTask, significantEventsTask);
+			}
+			catch (Exception ex)
+			{
+				counter.Increment();
+
+				// Only cancellation ends the loop; every other exception is logged and followed by
+				// a restart.
+				if (ex is OperationCanceledException)
+				{
+					Logger.LogInformation("{name} has exited gracefully.", Name);
+					throw;
+				}
+
+				Logger.LogError(ex, "{name} caught error while running - restart in {delay}.", Name, RetryDelay);
+			}
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace Ellavan.Core.ApiV1.MSA
+{
+    public class GetCertificatePublicKeyRequest : BaseMsaRequest
+    {
+        public string Thumbprint { get; set; }
+        public GetCertificatePublicKeyRequest() : base()
+        {
+            this.Operation = MsaRegisteredOperation.MSA_DSQ_GetCertificate;
+        }
+    }
+}

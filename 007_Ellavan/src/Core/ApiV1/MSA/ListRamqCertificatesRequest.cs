@@ -1,0 +1,10 @@
+namespace Ellavan.Core.ApiV1.MSA
+{
+    public class ListRamqCertificatesRequest : BaseMsaRequest
+    {
+        public ListRamqCertificatesRequest() : base()
+        {
+            this.Operation = MsaRegisteredOperation.MSA_DSQ_FindRAMQCertificateThumbPrints;
+        }
+    }
+}

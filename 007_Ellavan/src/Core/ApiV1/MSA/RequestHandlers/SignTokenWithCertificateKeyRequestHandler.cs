@@ -1,0 +1,24 @@
+using Ellavan.Core.ApiV1.MSA.RequestHandlers;
+using System;
+using System.Text;
+
+namespace Ellavan.Core.ApiV1.MSA.RequestHandlers
+{
+    public static class SignTokenWithCertificateKeyRequestHandler
+    {
+        public static SignTokenWithCertificateKeyResponse Execute(SignTokenWithCertificateKeyRequest request)
+        {
+            var response = new SignTokenWithCertificateKeyResponse();
+
+            var tokenToEncrypt = Encoding.UTF8.GetString(Convert.FromBase64String(request.Token));
+
+            response.Signature = CertificateHelper.ApplySignature(
+                request.CertificateThumbPrint,
+                request.CertificatePin,
+                request.SignatureType,
+                tokenToEncrypt);
+
+            return response;
+        }
+    }
+}
