@@ -43,7 +43,7 @@ internal sealed partial class AnalyticEngine
 
             if (File.Exists(configFullPath))
             {
-                await using var cache = File.OpenRead(configFullPath);
+                using var cache = File.OpenRead(configFullPath);
                 // A cache that deserialises to null is treated as a read failure and ends in the
                 // catch below.
                 var last = await JsonTools.Deserialise<SelfServeConfiguration>(cache, stoppingToken) ?? throw new
@@ -92,7 +92,7 @@ internal sealed partial class AnalyticEngine
 
             // Bounds the cache write to the data-store timeout.
             using var cts = new CancellationTokenSource(TimeoutDataStore);
-            await using var cache = File.OpenWrite(fullPath);
+            using var cache = File.OpenWrite(fullPath);
 
             await JsonTools.Serialise(cache, configuration, cts.Token);
 

@@ -111,10 +111,10 @@ public sealed class WindowsAgentProxy : IWindowsAgentProxy, IAnalyticsForWindows
     public event EventHandler<NotificationRequestReceivedEventArgs>? NotificationRequestReceived;
     public event EventHandler<ShutDownRequestReceivedEventArgs>? ShutDownRequestReceived;
     /// <summary>
-    /// This is async void, so callers cannot await it or see its errors. Every exception is
-    /// therefore caught and logged here, and the caller regains control at the first await.
+    /// Every exception is caught and logged here, so the returned task never faults; the caller
+    /// regains control at the first await.
     /// </summary>
-    public async void ReplyNotificationRequest(NotificationResponse response)
+    public async Task ReplyNotificationRequest(NotificationResponse response)
     {
         // reponse to the notification request must be quick:
         using var cancellation = new CancellationTokenSource(CallTimeout);

@@ -3,35 +3,31 @@ using BelneVan.Adem.Agents.SelfServe;
 
 namespace DEMAnalyticsProcess
 {
-    /// <summary>
-    /// The Configuration property is get-only and is never assigned here, so it stays null.
-    /// </summary>
     public sealed class ConfigurationReceivedEventArgs : EventArgs
     {
         public SelfServeConfiguration Configuration { get; }
+
+        public ConfigurationReceivedEventArgs(SelfServeConfiguration configuration) => Configuration = configuration;
     }
 
-    /// <summary>
-    /// The Sample property has no setter or constructor, so it is always null here.
-    /// </summary>
     public sealed class AnalyticSampleReceivedEventArgs : EventArgs
     {
         public BelneVan.Adem.Agents.SelfServe.Models.AnalyticSample Sample { get; }
+
+        public AnalyticSampleReceivedEventArgs(BelneVan.Adem.Agents.SelfServe.Models.AnalyticSample sample) => Sample = sample;
     }
 
-    /// <summary>
-    /// The Request property has no setter or constructor, so it stays null.
-    /// </summary>
     public sealed class NotificationRequestReceivedEventArgs : EventArgs
     {
         public BelneVan.Adem.Agents.SelfServe.Models.NotificationRequest Request { get; }
+
+        public NotificationRequestReceivedEventArgs(BelneVan.Adem.Agents.SelfServe.Models.NotificationRequest request) => Request = request;
     }
 
-    /// <summary>
-    /// The Request property has no setter or constructor, so it stays null.
-    /// </summary>
     public sealed class ShutDownRequestReceivedEventArgs : EventArgs
     {
         public BelneVan.Adem.Agents.SelfServe.Models.ShutDownRequest Request { get; }
+
+        public ShutDownRequestReceivedEventArgs(BelneVan.Adem.Agents.SelfServe.Models.ShutDownRequest request) => Request = request;
     }
 }
