@@ -57,6 +57,7 @@ IHost host = Host.CreateDefaultBuilder(args)
     .ConfigureServices(services =>
     {
         services.AddHostedService<WindowsBackgroundService>();
+        if (!WindowsServiceHelpers.IsWindowsService()) services.AddSingleton<IHostLifetime, ConsoleServiceLifetime>();
         services.AddSingleton(provider =>
         {
             return ExecutionEnvironment.FromConfiguration(provider.GetRequiredService<IConfiguration>());
