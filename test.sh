@@ -1,9 +1,14 @@
 #!/usr/bin/env bash
 # Builds every part and runs every test under Mono, with an X display for the WinForms parts.
 # Mono keeps HKCU under $HOME/.mono/registry and HKLM under $MONO_REGISTRY_PATH: the tests get
-# a temporary folder for both; the NuGet cache stays where it was.
+# a temporary folder for both; the NuGet cache stays where it was. The test projects run one
+# after another: several of them serve the pipe "Analytic-Process" and share the registry.
 set -euo pipefail
 cd "$(dirname "$0")"
-export NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}" DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}"
-export HOME="$(mktemp -d)" MONO_REGISTRY_PATH="$(mktemp -d)" MONO_IOMAP=all
-exec xvfb-run -a dotnet test BelneVanClient.slnx "$@"
+if [ -z "${TEST_SH_DISPLAY:-}" ]; then
+  export NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}" DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}"
+  export HOME="$(mktemp -d)" MONO_REGISTRY_PATH="$(mktemp -d)" MONO_IOMAP=all TEST_SH_DISPLAY=1
+  exec xvfb-run -a "$0" "$@"
+fi
+dotnet build BelneVanClient.slnx
+dotnet test BelneVanClient.slnx --no-build -m:1 "$@"

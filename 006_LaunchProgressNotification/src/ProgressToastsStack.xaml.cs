@@ -1,0 +1,40 @@
+using System.Windows;
+
+namespace LaunchProgressNotification
+{
+    /// <summary>
+    /// The window of progress toasts, at the bottom right of the work area, bound to the notifier.
+    /// </summary>
+    public partial class ProgressToastsStack : Window, IProgressToastsWindow
+    {
+        public ProgressToastsStack(ProgressNotifier notifier)
+        {
+            this.InitializeComponent();
+            this.DataContext = notifier;
+            this.SizeChanged += (s, e) => this.PlaceAtBottomRight();
+        }
+
+        public void Restore()
+        {
+            this.WindowState = WindowState.Normal;
+            this.PlaceAtBottomRight();
+        }
+
+        public void Minimise()
+        {
+            this.WindowState = WindowState.Minimized;
+        }
+
+        public void UpdateProgressBar(int progressBarValue)
+        {
+            this.OverallProgress.Value = progressBarValue;
+        }
+
+        private void PlaceAtBottomRight()
+        {
+            var area = SystemParameters.WorkArea;
+            this.Left = area.Right - this.ActualWidth - 8;
+            this.Top = area.Bottom - this.ActualHeight - 8;
+        }
+    }
+}
