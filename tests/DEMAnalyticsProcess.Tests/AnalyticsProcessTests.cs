@@ -147,6 +147,7 @@ public sealed class AnalyticsProcessTests : IDisposable
 
         agent.Configure(new SelfServeConfiguration(null, null, null, null, null));
         await Until(() => File.Exists(settings.SelfServeConfigurationCachePath));
+        await Task.Delay(300); // the analysers are built once the cache is written
         var stored = await Analyse(Sample(cpu: 95), 1);
 
         var notification = Assert.Single(stored);

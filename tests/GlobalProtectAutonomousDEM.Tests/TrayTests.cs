@@ -62,8 +62,12 @@ public sealed class TrayTests : IDisposable
         return control!;
     }
 
-    private static string[] ShownToasts() =>
-        (string[])Ui.Invoke(new Func<string[]>(() => Application.OpenForms.Cast<Form>().Select(f => f.Controls[0].Text).ToArray()));
+    private static string[] ShownToasts()
+    {
+        var shown = Ui.BeginInvoke(new Func<string[]>(() => Application.OpenForms.Cast<Form>().Select(f => f.Controls[0].Text).ToArray()));
+        Assert.True(shown.AsyncWaitHandle.WaitOne(5000), "The UI thread does not answer.");
+        return (string[])Ui.EndInvoke(shown);
+    }
 
     private static async Task Until(Func<bool> condition)
     {
@@ -106,7 +110,7 @@ public sealed class TrayTests : IDisposable
         // until the client is connected, a click is not acknowledged
         await Until(() =>
         {
-            Acknowledge("Uuid", acknowledged.Uuid).Wait();
+            Acknowledge("Uuid", acknowledged.Uuid).Wait(5000);
             return Disposition(acknowledged.Uuid).Result == AnalyticNotificationDisposition.Cancel;
         });
 
@@ -127,7 +131,7 @@ public sealed class TrayTests : IDisposable
             if (minutes == null) key.DeleteValue("NotificationExpirationPeriod", false);
             else key.SetValue("NotificationExpirationPeriod", minutes);
         }
-        Ui.Invoke(new Action(() => { foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Close(); }));
+        Assert.True(Ui.BeginInvoke(new Action(() => { foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Close(); })).AsyncWaitHandle.WaitOne(5000));
 
         var notification = Notification();
         client.RaiseNotification(notification);
