@@ -264,3 +264,61 @@ BOOL IsPreviousAdminInstall(void) { return geteuid() == 0; }
 
 /* A storefront policy pop-up is shown only when a policy asks for it; none is set here. */
 BOOL IsShowSFPolicyPopUp(void) { return getenv("OBROTRO_SF_POLICY_POPUP") != NULL; }
+
+/* ---- advapi32/crypt32: the smart card's CSP. The "card" is a software key in the user's
+ * certificate store; its PIN is $MSA_SMARTCARD_PIN (unset: no PIN is asked). Three wrong PINs
+ * in a row block it until it is given another PIN. ---- */
+#include <errno.h>
+#define SCARD_W_WRONG_CHV 0x8010006B
+#define SCARD_W_CHV_BLOCKED 0x8010006C
+static int wrong_pins;
+static char card_pin[64];
+
+BOOL CryptAcquireContext(void **provider, const char *container, const char *provider_name, DWORD type, DWORD flags)
+{
+    *provider = new_handle(TOKEN, getpid(), container);
+    return *provider != NULL;
+}
+
+BOOL CryptSetProvParam(void *provider, DWORD param, const unsigned char *data, DWORD flags)
+{
+    const char *pin = getenv("MSA_SMARTCARD_PIN");
+    if (!get_handle(provider, TOKEN))
+        return 0;
+    if (param != 32 || !pin)  /* PP_KEYEXCHANGE_PIN */
+        return 1;
+    if (strcmp(card_pin, pin) != 0) {
+        snprintf(card_pin, sizeof card_pin, "%s", pin);
+        wrong_pins = 0;
+    }
+    if (wrong_pins >= 3) {
+        errno = (int)SCARD_W_CHV_BLOCKED;
+        return 0;
+    }
+    if (!data || strcmp((const char *)data, pin) != 0) {
+        errno = (int)(++wrong_pins >= 3 ? SCARD_W_CHV_BLOCKED : SCARD_W_WRONG_CHV);
+        return 0;
+    }
+    wrong_pins = 0;
+    return 1;
+}
+
+BOOL CertSetCertificateContextProperty(void *certificate, DWORD property, DWORD flags, void *data)
+{
+    return certificate != NULL;
+}
+
+/* The system's text of the errors this stand-in sets. */
+int32_t FormatMessage(DWORD flags, void *source, DWORD id, DWORD language, WCHAR *buffer, int32_t size, void *arguments)
+{
+    const char *text = id == SCARD_W_WRONG_CHV ? "The card cannot be accessed because the wrong PIN was presented."
+                     : id == SCARD_W_CHV_BLOCKED ? "The card cannot be accessed because the maximum number of PIN entry attempts has been reached."
+                     : NULL;
+    int32_t n = 0;
+    if (!text)
+        return 0;
+    for (; text[n] && n + 1 < size; n++)
+        buffer[n] = (WCHAR)text[n];
+    buffer[n] = 0;
+    return n;
+}

@@ -8,7 +8,7 @@ namespace Ellavan.Core.ApiV1
         /// This and SignMessageWithCertificateKeyRequest both use the MSA_DSQ_EncryptMessage
         /// operation.
         /// </summary>
-        public SignTokenWithCertificateKeyRequest() : base(MsaRegisteredOperation.MSA_DSQ_EncryptMessage)
+        public SignTokenWithCertificateKeyRequest() : base(MsaRegisteredOperation.MSA_DSQ_EncryptToken)
         { }
 
         /// <summary>

@@ -2,7 +2,7 @@ namespace Ellavan.Core.ApiV1
 {
     public class SignTokenWithCertificateKeyResponse : BaseMsaResponse
     {
-        public SignTokenWithCertificateKeyResponse() : base(MsaRegisteredOperation.MSA_DSQ_EncryptMessage)
+        public SignTokenWithCertificateKeyResponse() : base(MsaRegisteredOperation.MSA_DSQ_EncryptToken)
         { }
         /// <summary>
         /// Response to token signing. The result travels in the Signature field.

@@ -286,7 +286,7 @@ namespace Ellavan.Core.ApiV1.MSA
 
     public class MsaController
     {
-        public string msaControllerUrl = "https://msa.clinicportal.example";
+        public string msaControllerUrl = System.Configuration.ConfigurationManager.AppSettings["msaControllerUrl"] ?? "https://msa.clinicportal.example";
         public MsaConfig MsaConfig;
         public string MsaIdentifier;
         public string ClientTag
@@ -364,7 +364,7 @@ namespace Ellavan.Core.ApiV1.MSA
                     msaId = MsaConfig.GetMSAId(),
                     sessionId = MsaConfig.msaComputerConfig.IsSessionSpecific == true ? sessionId : default(int?),
                     clientTag = MsaConfig.GetClientTag(),
-                    MsaVersion = typeof(MsaClient).Assembly.GetName().Version.ToString()
+                    MsaVersion = typeof(MsaController).Assembly.GetName().Version.ToString()
                 });
 
                 var l = new List<string>();

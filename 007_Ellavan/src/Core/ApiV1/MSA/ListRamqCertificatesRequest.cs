@@ -2,9 +2,8 @@ namespace Ellavan.Core.ApiV1.MSA
 {
     public class ListRamqCertificatesRequest : BaseMsaRequest
     {
-        public ListRamqCertificatesRequest() : base()
+        public ListRamqCertificatesRequest() : base(MsaRegisteredOperation.MSA_DSQ_FindRAMQCertificateThumbPrints)
         {
-            this.Operation = MsaRegisteredOperation.MSA_DSQ_FindRAMQCertificateThumbPrints;
         }
     }
 }

@@ -11,7 +11,7 @@ using System.Timers;
 
 namespace Ellavan.Core.ApiV1.MSA
 {
-    public class MsaClient : Application
+    public partial class MsaClient : Application
 
     {
         public static MsaClient Instance;
@@ -59,6 +59,9 @@ namespace Ellavan.Core.ApiV1.MSA
 
 
                 TrayIconViewModel = TaskbarIcon.DataContext as NotifyIconViewModel;
+
+                LocalhostListener = new LocalhostListener();
+                LocalhostListener.Start();
 
                 RabbitMqListener = new RabbitMqListener();
 

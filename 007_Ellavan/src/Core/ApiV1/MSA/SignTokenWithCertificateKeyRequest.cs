@@ -2,9 +2,8 @@ namespace Ellavan.Core.ApiV1.MSA
 {
     public partial class SignTokenWithCertificateKeyRequest : BaseMsaRequest
     {
-        public SignTokenWithCertificateKeyRequest() : base()
+        public SignTokenWithCertificateKeyRequest() : base(MsaRegisteredOperation.MSA_DSQ_EncryptToken)
         {
-            this.Operation = MsaRegisteredOperation.MSA_DSQ_EncryptToken;
         }
 
         public string CertificateThumbPrint { get; set; }

@@ -20,19 +20,19 @@ namespace Ellavan.Core.ApiV1.MSA.Listeners
                     //Signature
                     case MsaRegisteredOperation.MSA_DSQ_EncryptMessage:
                         return SignMessageWithCertificateKeyRequestHandler.Execute(
-                            NewtonsoftSerializer.DeserializeFromString<SignMessageWithCertificateKeyRequest>(msaRequestJson));
+                            NewtonsoftSerializer.DeserializeFromString<ApiV1.SignMessageWithCertificateKeyRequest>(msaRequestJson));
 
                     case MsaRegisteredOperation.MSA_DSQ_EncryptToken:
                         return SignTokenWithCertificateKeyRequestHandler.Execute(
-                            NewtonsoftSerializer.DeserializeFromString<SignTokenWithCertificateKeyRequest>(msaRequestJson));
+                            NewtonsoftSerializer.DeserializeFromString<ApiV1.SignTokenWithCertificateKeyRequest>(msaRequestJson));
 
                     case MsaRegisteredOperation.MSA_DSQ_FindRAMQCertificateThumbPrints:
                         return ListRamqCertificatesRequestHandler.Execute(
-                            NewtonsoftSerializer.DeserializeFromString<ListRamqCertificatesRequest>(msaRequestJson));
+                            NewtonsoftSerializer.DeserializeFromString<ApiV1.ListRamqCertificatesRequest>(msaRequestJson));
 
                     case MsaRegisteredOperation.MSA_DSQ_GetCertificate:
                         return GetCertificatePublicKeyRequestHandler.Execute(
-                            NewtonsoftSerializer.DeserializeFromString<GetCertificatePublicKeyRequest>(msaRequestJson));
+                            NewtonsoftSerializer.DeserializeFromString<ApiV1.GetCertificatePublicKeyRequest>(msaRequestJson));
 
                     case MsaRegisteredOperation.SendToMSA:
                         return new PingMsaResponse() { IsGood = true };

@@ -2,6 +2,7 @@ using Ellavan.Core.ApiV1.MSA.Core;
 using Ellavan.Core.ApiV1.MSA.Entities;
 using Ellavan.Core.ApiV1.MSA.Entities.Exceptions;
 using Ellavan.Core.ApiV1.MSA.Exceptions;
+using Ellavan.Core.ApiV1.MSA.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,9 +2,9 @@ namespace Ellavan.Core.ApiV1.MSA.RequestHandlers
 {
     public static class ListRamqCertificatesRequestHandler
     {
-        public static ListRamqCertificatesResponse Execute(ListRamqCertificatesRequest request)
+        public static ApiV1.ListRamqCertificatesResponse Execute(ApiV1.ListRamqCertificatesRequest request)
         {
-            return new ListRamqCertificatesResponse()
+            return new ApiV1.ListRamqCertificatesResponse()
             {
                 CertificateThumprints = CertificateHelper.ListUserDsqCertificates()
             };

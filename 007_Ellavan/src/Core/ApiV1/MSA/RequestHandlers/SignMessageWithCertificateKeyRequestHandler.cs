@@ -6,9 +6,9 @@ namespace Ellavan.Core.ApiV1.MSA.RequestHandlers
 {
     public static class SignMessageWithCertificateKeyRequestHandler
     {
-        public static SignMessageWithCertificateKeyResponse Execute(SignMessageWithCertificateKeyRequest request)
+        public static ApiV1.SignMessageWithCertificateKeyResponse Execute(ApiV1.SignMessageWithCertificateKeyRequest request)
         {
-            var response = new SignMessageWithCertificateKeyResponse();
+            var response = new ApiV1.SignMessageWithCertificateKeyResponse();
 
             var messageToEncrypt = Encoding.UTF8.GetString(Convert.FromBase64String(request.MessageToEncryptBase64));
 

@@ -6,9 +6,9 @@ namespace Ellavan.Core.ApiV1.MSA.RequestHandlers
 {
     public static class SignTokenWithCertificateKeyRequestHandler
     {
-        public static SignTokenWithCertificateKeyResponse Execute(SignTokenWithCertificateKeyRequest request)
+        public static ApiV1.SignTokenWithCertificateKeyResponse Execute(ApiV1.SignTokenWithCertificateKeyRequest request)
         {
-            var response = new SignTokenWithCertificateKeyResponse();
+            var response = new ApiV1.SignTokenWithCertificateKeyResponse();
 
             var tokenToEncrypt = Encoding.UTF8.GetString(Convert.FromBase64String(request.Token));
 
