@@ -76,7 +76,7 @@ namespace GlobalProtectAutonomousDEMSelfServe
                 // the current theme colours.
                 await Svgs.Load(settings.GetColorValue(Windows.UI.ViewManagement.UIColorType.Foreground),
                     settings.GetColorValue(Windows.UI.ViewManagement.UIColorType.Accent));
-                window = new MainWindow(host);
+                window = host.Services.GetRequiredService<BelneVan.Adem.Agents.SelfServe.SignificantEventMonitor>().GetSelfServeEnabled() ? new MainWindow(host) : new NoSelfServeCapabilityWindow();
                 window.Activate();
             }
             catch (Exception e)

@@ -3,6 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using WinUIEx;
 
 namespace GlobalProtectAutonomousDEMSelfServe;
 
@@ -15,6 +17,35 @@ public sealed partial class MainWindow
     private bool hostStarted;
 
     #endregion Fields
+
+    #region Constructors
+
+    public MainWindow(IHost host)
+    {
+        this.host = host;
+        Logger = host.Services.GetRequiredService<ILogger<MainWindow>>();
+
+        InitializeComponent();
+
+        ExtendsContentIntoTitleBar = true;
+        SetTitleBar(titleBar);
+
+        // The self-serve page fills the window below the title bar.
+        var frame = new Frame();
+        Grid.SetRow(frame, 1);
+        var root = (Grid)Content;
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        root.Children.Add(frame);
+        frame.Navigate(typeof(SelfServePage));
+
+        this.CenterOnScreen(1000, 700);
+        MinWindowWidth = 800;
+        MinWindowHeight = 500;
+        RegisterWindowMinMax();
+    }
+
+    #endregion Constructors
 
     #region Properties
 

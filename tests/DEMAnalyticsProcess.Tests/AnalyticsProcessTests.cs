@@ -45,7 +45,7 @@ internal sealed class TestClient() : AnalyticClient(NullLogger.Instance, "Test-C
     public bool Connected => Outbound != null;
     public Task Acknowledge(string uuid) => Outbound!(p => p.AcknowledgeNotification(uuid), CancellationToken.None);
     public Task<AnalyticMeasurementSnapshot[]> Load(DateTime from, DateTime to) =>
-        Connection!.Invoke(p => p.LoadMeasurements(from, to), CancellationToken.None);
+        Request(p => p.LoadMeasurements(from, to), CancellationToken.None);
 }
 
 /// <summary>

@@ -84,23 +84,18 @@ public abstract partial class CategoryModel : ObservableObject
     private double mouseLeft;
     // </members>
 
-    [JetBrains.Annotations.Pure]
     protected abstract string Name { get; }
 
-    [JetBrains.Annotations.Pure]
     public abstract Uri TroubleShootingUri { get; }
 
     // <ctor>
-    protected CategoryModel()
+    protected CategoryModel(ILogger logger, CategoryType category, SelfServePageModel selfServe)
     {
-        Category = App.Instance.Category;
-
-        // The logger category is the type name with every "Model" removed, for example "WifiModel"
-        // becomes "Wifi".
-        Logger = App.Instance.LoggerFactory.CreateLogger(GetType().Name.Replace("Model", string.Empty));
-        SelfServe = App.Instance.SelfServePageModel;
-        Svgs = SvgStore.Instance;
-        Tooltip = new TooltipModel(this);
+        Category = category;
+        Logger = logger;
+        SelfServe = selfServe;
+        Svgs = App.Instance.Svgs;
+        Tooltip = new TooltipModel();
         Recommendations = new ObservableCollection<Recommendation>();
 
         PropertyChanged += CategoryModel_PropertyChanged;

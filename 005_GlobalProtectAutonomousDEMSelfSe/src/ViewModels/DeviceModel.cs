@@ -291,7 +291,7 @@ namespace GlobalProtectAutonomousDEMSelfServe.ViewModels
                 OrderBy(pair => pair.notification.Timestamp);
         }
 
-        protected override (DateTimeAxis xAxis, Axis yAxis) DoSetupChart(PlotModel plot)
+        protected override (DateTimeAxis dateTimeAxis, Axis verticalAxis) DoSetupChart(PlotModel plot)
         {
             plot.PlotAreaBorderColor = OxyColors.Transparent;
 

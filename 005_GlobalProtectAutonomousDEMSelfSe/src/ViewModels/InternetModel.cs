@@ -120,7 +120,7 @@ public sealed class InternetModel : CategoryModel
         }
     }
 
-    protected override (DateTimeAxis XAxis, Axis YAxis) DoSetupChart(PlotModel plot)
+    protected override (DateTimeAxis dateTimeAxis, Axis verticalAxis) DoSetupChart(PlotModel plot)
     {
         plot.PlotAreaBorderColor = OxyColors.Transparent;
         plot.Padding = new OxyThickness(0, 70, 0, 70);
@@ -154,7 +154,7 @@ public sealed class InternetModel : CategoryModel
         return (xAxis, yAxis);
     }
 
-    protected override IEnumerable<(AnalyticNotification Item, double Value)> GetCurrentNotificationValues()
+    protected override IEnumerable<(AnalyticNotification notification, double value)> GetCurrentNotificationValues()
     {
         // This category adds no notification markers to the chart.
         return [];

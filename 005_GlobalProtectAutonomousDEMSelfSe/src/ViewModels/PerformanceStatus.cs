@@ -30,5 +30,7 @@ namespace GlobalProtectAutonomousDEMSelfServe.ViewModels
         Fair,           // Wifi
         Good,           // Wifi
         Excellent,      // Wifi
+        Detected,
+        Unknown,
     }
 }

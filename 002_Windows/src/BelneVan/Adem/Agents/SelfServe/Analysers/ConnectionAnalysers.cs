@@ -10,7 +10,7 @@ using BelneVan.Adem.Agents.SelfServe.Models;
 public abstract class StoreBackedAnalyser(ILogger logger, AnalyserConfiguration configuration, Func<DataStore> dataStoreFactory)
     : Analyser(configuration)
 {
-    private static readonly TimeSpan LookBack = TimeSpan.FromHours(3);
+    protected static readonly TimeSpan LookBack = TimeSpan.FromHours(3);
 
     protected ILogger Logger { get; } = logger;
 
@@ -59,7 +59,7 @@ public sealed class WifiQualityAnalyser(ILogger logger, AnalyserConfiguration co
             : quality >= 60 ? QualityLevelType.Good
             : quality >= Configuration.Threshold ? QualityLevelType.Fair
             : QualityLevelType.Poor;
-        return measurement with { WifiQualityMeasurement = new WifiQualityMeasurement(sample.Ssid, quality, Configuration.Threshold, level) };
+        return measurement with { WifiQualityMeasurement = new WifiQualityMeasurement(sample.Ssid, quality, Configuration.Threshold, level, LookBack) };
     }
 
     public override AnalyticNotification? RaiseNotification(AnalyticMeasurementSnapshot measurement, NotificationTimeSet timeSet)

@@ -27,10 +27,13 @@ public abstract class AnalyticClient(ILogger logger, string name) : IAnalyticPro
     /// </summary>
     protected Func<Expression<Action<IAnalyticProvider>>, CancellationToken, Task>? Outbound { get; private set; }
 
+    private Basic.Outbound<IAnalyticProvider>? connection;
+
     /// <summary>
-    ///     Calls the analytics process for a result; null while not connected.
+    ///     Calls the analytics process for a result; fails while not connected.
     /// </summary>
-    protected Basic.Outbound<IAnalyticProvider>? Connection { get; private set; }
+    public Task<TResult> Request<TResult>(Expression<Func<IAnalyticProvider, TResult>> call, CancellationToken token) =>
+        (connection ?? throw new InvalidOperationException($"{Name} is not connected to the analytics process.")).Invoke(call, token);
 
     /// <summary>
     ///     Asks for the latest measurement each time the client connects, so that it does not wait for the next
@@ -51,7 +54,7 @@ public abstract class AnalyticClient(ILogger logger, string name) : IAnalyticPro
             try
             {
                 using var outbound = await Basic.StartClient<IAnalyticProviderClient, IAnalyticProvider>(Logger, Name, PipeName, () => this, stoppingToken);
-                Connection = outbound;
+                connection = outbound;
                 Outbound = outbound.Invoke;
                 if (started)
                 {
@@ -70,7 +73,7 @@ public abstract class AnalyticClient(ILogger logger, string name) : IAnalyticPro
             finally
             {
                 Outbound = null;
-                Connection = null;
+                connection = null;
             }
         }
     }

@@ -2,7 +2,10 @@ namespace BelneVan.Adem.Agents.SelfServe.Models;
 
 public sealed record UsageMeasurement(int Usage, int Threshold, UsageLevelType Level);
 
-public sealed record WifiQualityMeasurement(string? Ssid, int Quality, int Threshold, QualityLevelType Level);
+/// <summary>
+///     SsidChangeWindow: how far back a better network used before is looked for.
+/// </summary>
+public sealed record WifiQualityMeasurement(string? Ssid, int Quality, int Threshold, QualityLevelType Level, TimeSpan SsidChangeWindow = default);
 
 /// <summary>
 ///     The measurements the analysers took of one sample; each analyser fills in its own part.
