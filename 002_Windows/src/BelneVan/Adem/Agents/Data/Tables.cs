@@ -6,15 +6,13 @@ using BelneVan.Adem.Agents.Core;
 using BelneVan.Adem.Agents.SelfServe.Models;
 
 /// <summary>
-///     A table of JSON documents keyed by their UTC timestamp (ticks).
+///     Commands of the tables, their values as parameters.
 /// </summary>
-public abstract class DocumentTable<T>(SqliteConnection connection, string table, TimeSpan retentionPeriod)
+internal static class SqliteCommands
 {
-    protected SqliteConnection Connection { get; } = connection;
-
-    protected SqliteCommand Command(string sql, params (string Name, object Value)[] parameters)
+    public static SqliteCommand Command(this SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
     {
-        var command = Connection.CreateCommand();
+        var command = connection.CreateCommand();
         command.CommandText = sql;
         foreach (var (name, value) in parameters)
         {
@@ -23,21 +21,31 @@ public abstract class DocumentTable<T>(SqliteConnection connection, string table
         return command;
     }
 
-    public abstract Task EnsureTableExists(CancellationToken token);
-
-    protected async Task RemoveExpired(CancellationToken token)
+    public static async Task Execute(this SqliteConnection connection, string sql, CancellationToken token, params (string Name, object Value)[] parameters)
     {
-        using var command = Command($"DELETE FROM {table} WHERE timestamp < $oldest",
-            ("$oldest", (DateTime.UtcNow - retentionPeriod).Ticks));
+        using var command = connection.Command(sql, parameters);
         await command.ExecuteNonQueryAsync(token);
     }
+}
+
+/// <summary>
+///     A table of JSON documents keyed by their UTC timestamp (ticks).
+/// </summary>
+public abstract class DocumentTable<T>(SqliteConnection connection, string table, TimeSpan retentionPeriod)
+{
+    protected SqliteConnection Connection { get; } = connection;
+
+    public abstract Task EnsureTableExists(CancellationToken token);
+
+    protected Task RemoveExpired(CancellationToken token) =>
+        Connection.Execute($"DELETE FROM {table} WHERE timestamp < $oldest", token, ("$oldest", (DateTime.UtcNow - retentionPeriod).Ticks));
 
     /// <summary>
     ///     The documents from range start to range end, both included, oldest first.
     /// </summary>
     public async IAsyncEnumerable<T> Read(DateTimeRange range, [EnumeratorCancellation] CancellationToken token)
     {
-        using var command = Command($"SELECT data FROM {table} WHERE timestamp >= $start AND timestamp <= $end ORDER BY timestamp",
+        using var command = Connection.Command($"SELECT data FROM {table} WHERE timestamp >= $start AND timestamp <= $end ORDER BY timestamp",
             ("$start", range.Start.ToUniversalTime().Ticks), ("$end", range.End.ToUniversalTime().Ticks));
         using var reader = await command.ExecuteReaderAsync(token);
         while (await reader.ReadAsync(token))
@@ -50,19 +58,13 @@ public abstract class DocumentTable<T>(SqliteConnection connection, string table
 public sealed class MeasurementTable(SqliteConnection connection, TimeSpan retentionPeriod)
     : DocumentTable<AnalyticMeasurementSnapshot>(connection, "measurements", retentionPeriod)
 {
-    public override async Task EnsureTableExists(CancellationToken token)
-    {
-        using var command = Command("CREATE TABLE IF NOT EXISTS measurements (timestamp INTEGER NOT NULL, data TEXT NOT NULL)");
-        await command.ExecuteNonQueryAsync(token);
-    }
+    public override Task EnsureTableExists(CancellationToken token) =>
+        Connection.Execute("CREATE TABLE IF NOT EXISTS measurements (timestamp INTEGER NOT NULL, data TEXT NOT NULL)", token);
 
     public async Task Add(AnalyticMeasurementSnapshot measurement, CancellationToken token)
     {
-        using (var command = Command("INSERT INTO measurements (timestamp, data) VALUES ($timestamp, $data)",
-                   ("$timestamp", measurement.Timestamp.ToUniversalTime().Ticks), ("$data", JsonTools.Serialise(measurement))))
-        {
-            await command.ExecuteNonQueryAsync(token);
-        }
+        await Connection.Execute("INSERT INTO measurements (timestamp, data) VALUES ($timestamp, $data)", token,
+            ("$timestamp", measurement.Timestamp.ToUniversalTime().Ticks), ("$data", JsonTools.Serialise(measurement)));
         await RemoveExpired(token);
     }
 
@@ -71,7 +73,7 @@ public sealed class MeasurementTable(SqliteConnection connection, TimeSpan reten
     /// </summary>
     public async Task<AnalyticMeasurementSnapshot?> ReadLast(DateTime time, CancellationToken token)
     {
-        using var command = Command("SELECT data FROM measurements WHERE timestamp <= $time ORDER BY timestamp DESC LIMIT 1",
+        using var command = Connection.Command("SELECT data FROM measurements WHERE timestamp <= $time ORDER BY timestamp DESC LIMIT 1",
             ("$time", time.ToUniversalTime().Ticks));
         return await command.ExecuteScalarAsync(token) is string json ? JsonTools.Deserialise<AnalyticMeasurementSnapshot>(json) : null;
     }
@@ -80,20 +82,13 @@ public sealed class MeasurementTable(SqliteConnection connection, TimeSpan reten
 public sealed class NotificationTable(SqliteConnection connection, TimeSpan retentionPeriod)
     : DocumentTable<AnalyticNotification>(connection, "notifications", retentionPeriod)
 {
-    public override async Task EnsureTableExists(CancellationToken token)
-    {
-        using var command = Command("CREATE TABLE IF NOT EXISTS notifications (uuid TEXT PRIMARY KEY, timestamp INTEGER NOT NULL, data TEXT NOT NULL)");
-        await command.ExecuteNonQueryAsync(token);
-    }
+    public override Task EnsureTableExists(CancellationToken token) =>
+        Connection.Execute("CREATE TABLE IF NOT EXISTS notifications (uuid TEXT PRIMARY KEY, timestamp INTEGER NOT NULL, data TEXT NOT NULL)", token);
 
     public async Task Add(AnalyticNotification notification, CancellationToken token)
     {
-        using (var command = Command("INSERT OR REPLACE INTO notifications (uuid, timestamp, data) VALUES ($uuid, $timestamp, $data)",
-                   ("$uuid", notification.Uuid), ("$timestamp", notification.Timestamp.ToUniversalTime().Ticks),
-                   ("$data", JsonTools.Serialise(notification))))
-        {
-            await command.ExecuteNonQueryAsync(token);
-        }
+        await Connection.Execute("INSERT OR REPLACE INTO notifications (uuid, timestamp, data) VALUES ($uuid, $timestamp, $data)", token,
+            ("$uuid", notification.Uuid), ("$timestamp", notification.Timestamp.ToUniversalTime().Ticks), ("$data", JsonTools.Serialise(notification)));
         await RemoveExpired(token);
     }
 
@@ -103,7 +98,7 @@ public sealed class NotificationTable(SqliteConnection connection, TimeSpan rete
     public async Task<AnalyticNotification?> UpdateDisposition(string uuid, AnalyticNotificationDisposition disposition, CancellationToken token)
     {
         AnalyticNotification? notification;
-        using (var select = Command("SELECT data FROM notifications WHERE uuid = $uuid", ("$uuid", uuid)))
+        using (var select = Connection.Command("SELECT data FROM notifications WHERE uuid = $uuid", ("$uuid", uuid)))
         {
             if (await select.ExecuteScalarAsync(token) is not string json)
             {
@@ -112,9 +107,8 @@ public sealed class NotificationTable(SqliteConnection connection, TimeSpan rete
             notification = JsonTools.Deserialise<AnalyticNotification>(json)! with { Disposition = disposition };
         }
 
-        using var update = Command("UPDATE notifications SET data = $data WHERE uuid = $uuid",
+        await Connection.Execute("UPDATE notifications SET data = $data WHERE uuid = $uuid", token,
             ("$uuid", uuid), ("$data", JsonTools.Serialise(notification)));
-        await update.ExecuteNonQueryAsync(token);
         return notification;
     }
 }
@@ -124,27 +118,17 @@ public sealed class NotificationTable(SqliteConnection connection, TimeSpan rete
 /// </summary>
 public sealed class LastNotificationTimeTable(SqliteConnection connection)
 {
-    public async Task EnsureTableExists(CancellationToken token)
-    {
-        using var command = connection.CreateCommand();
-        command.CommandText = "CREATE TABLE IF NOT EXISTS last_notification_times (type TEXT PRIMARY KEY, timestamp INTEGER NOT NULL)";
-        await command.ExecuteNonQueryAsync(token);
-    }
+    public Task EnsureTableExists(CancellationToken token) =>
+        connection.Execute("CREATE TABLE IF NOT EXISTS last_notification_times (type TEXT PRIMARY KEY, timestamp INTEGER NOT NULL)", token);
 
-    public async Task Update(AnalyticNotificationType type, DateTime timestamp, CancellationToken token)
-    {
-        using var command = connection.CreateCommand();
-        command.CommandText = "INSERT OR REPLACE INTO last_notification_times (type, timestamp) VALUES ($type, $timestamp)";
-        command.Parameters.AddWithValue("$type", type.ToString());
-        command.Parameters.AddWithValue("$timestamp", timestamp.ToUniversalTime().Ticks);
-        await command.ExecuteNonQueryAsync(token);
-    }
+    public Task Update(AnalyticNotificationType type, DateTime timestamp, CancellationToken token) =>
+        connection.Execute("INSERT OR REPLACE INTO last_notification_times (type, timestamp) VALUES ($type, $timestamp)", token,
+            ("$type", type.ToString()), ("$timestamp", timestamp.ToUniversalTime().Ticks));
 
     public async Task<IReadOnlyDictionary<AnalyticNotificationType, DateTime>> ReadAll(CancellationToken token)
     {
         var times = new Dictionary<AnalyticNotificationType, DateTime>();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT type, timestamp FROM last_notification_times";
+        using var command = connection.Command("SELECT type, timestamp FROM last_notification_times");
         using var reader = await command.ExecuteReaderAsync(token);
         while (await reader.ReadAsync(token))
         {
