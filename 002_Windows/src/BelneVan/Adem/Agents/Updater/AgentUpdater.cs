@@ -14,6 +14,7 @@ public sealed class AgentUpdater(ILogger<AgentUpdater> logger, ExecutionEnvironm
                                  IInstallerLauncher installerLauncher)
 {
     private static readonly XNamespace Sparkle = "http://www.andymatuschak.org/xml-namespaces/sparkle";
+    private static readonly HttpClient Http = new();
 
     public sealed record AppcastItem(Version Version, Uri Url);
 
@@ -75,8 +76,7 @@ public sealed class AgentUpdater(ILogger<AgentUpdater> logger, ExecutionEnvironm
 
     private async Task<AppcastItem[]> ReadAppcast(CancellationToken token)
     {
-        using var client = new HttpClient();
-        using var response = await client.GetAsync(env.UpdaterConfig.AppcastUrl, token);
+        using var response = await Http.GetAsync(env.UpdaterConfig.AppcastUrl, token);
         response.EnsureSuccessStatusCode();
         var document = XDocument.Parse(await response.Content.ReadAsStringAsync());
 
@@ -92,8 +92,7 @@ public sealed class AgentUpdater(ILogger<AgentUpdater> logger, ExecutionEnvironm
         Directory.CreateDirectory(env.DemDirectory);
         var path = Path.Combine(env.DemDirectory, Path.GetFileName(item.Url.LocalPath));
 
-        using var client = new HttpClient();
-        using var response = await client.GetAsync(item.Url, token);
+        using var response = await Http.GetAsync(item.Url, token);
         response.EnsureSuccessStatusCode();
         using (var file = File.Create(path))
         {
