@@ -220,7 +220,6 @@ intptr_t SendMessageTimeout(void *window, DWORD message, intptr_t wparam, intptr
 }
 
 /* ---- ObrotroReceiverUpdaterHelper.dll ---- */
-static time_t last_check_time;
 
 void WriteUILog(const WCHAR *log)
 {
@@ -234,9 +233,9 @@ void WriteUILog(const WCHAR *log)
     fclose(f);
 }
 
+/* No call of this stand-in reads the check time back, so none is kept. */
 DWORD SetUpdaterCheckTimeAsCurrentTime(void)
 {
-    last_check_time = time(NULL);
     return 0;
 }
 
@@ -252,7 +251,6 @@ int32_t GetAutoUpdateState(const int32_t *policy_info)
 
 DWORD UpdaterCleanUp(void)
 {
-    last_check_time = 0;
     auto_update_state = 0;
     return 0;
 }
