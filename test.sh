@@ -7,7 +7,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 if [ -z "${TEST_SH_DISPLAY:-}" ]; then
   export NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}" DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}"
-  export HOME="$(mktemp -d)" MONO_REGISTRY_PATH="$(mktemp -d)" MONO_IOMAP=all TEST_SH_DISPLAY=1
+  export HOME="$(mktemp -d)" MONO_REGISTRY_PATH="$(mktemp -d)" TEST_SH_DISPLAY=1
   exec xvfb-run -a "$0" "$@"
 fi
 dotnet build BelneVanClient.slnx
