@@ -73,7 +73,6 @@ public sealed class UpdateServiceTests
     }
 
     [Theory]
-    [InlineData(null, "1.0.0", "agent-2.0.0.msi")]   // no target: the newest
     [InlineData("1.0.0", null, "agent-1.0.0.msi")]   // the target, even if older
     [InlineData(null, "2.0.0", null)]                // installed already
     [InlineData("3.0.0", "1.0.0", null)]             // target not on offer
@@ -120,17 +119,21 @@ public sealed class UpdateServiceTests
         await running; // a stop ends the loop without error
     }
 
-    private static (int ExitCode, string Output, string Tmp) RunService(string folder, string? buildNumber, int waitMs = 30000)
+    private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+
+    private static void SetMachineValue(string registry, string key, string name, string value)
+    {
+        var folder = Path.Combine(new[] { registry, "LocalMachine" }.Concat(key.ToLowerInvariant().Split('\\')).ToArray());
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "values.xml"), $"<values><value name=\"{name}\" type=\"string\">{value}</value></values>");
+    }
+
+    private static (int ExitCode, string Output, string Tmp) RunService(string folder, string? buildNumber, int waitMs = 30000, string? agentVersion = null)
     {
         var registry = TempFolder();
         var tmp = TempFolder();
-        if (buildNumber != null)
-        {
-            var key = Path.Combine(registry, "LocalMachine", "software", "microsoft", "windows nt", "currentversion");
-            Directory.CreateDirectory(key);
-            File.WriteAllText(Path.Combine(key, "values.xml"),
-                $"<values><value name=\"CurrentBuildNumber\" type=\"string\">{buildNumber}</value></values>");
-        }
+        if (buildNumber != null) SetMachineValue(registry, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber", buildNumber);
+        if (agentVersion != null) SetMachineValue(registry, AgentTargetVersionProvider.DemKeyPath, "AgentVersion", agentVersion);
 
         var start = new ProcessStartInfo("mono", Path.Combine(folder, "DEMUpdateService.exe"))
         {
@@ -138,6 +141,7 @@ public sealed class UpdateServiceTests
         };
         start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
         start.EnvironmentVariables["TMPDIR"] = tmp;
+        start.EnvironmentVariables["PATH"] = Path.Combine(Stubs, "appcast", "bin") + Path.PathSeparator + System.Environment.GetEnvironmentVariable("PATH");
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
@@ -171,14 +175,42 @@ public sealed class UpdateServiceTests
         }
     }
 
-    [Fact]
-    public void Service_WithoutItsSettingsFile_StopsAtStart()
+    private static string CopyServiceWithoutSettings()
     {
         var folder = TempFolder();
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => !f.EndsWith(".Settings.json")))
         {
             File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
         }
+        return folder;
+    }
+
+    [Fact]
+    public void Service_InstallsTheNewestAgentFromTheAppcast()
+    {
+        var port = FreePort();
+        var folder = CopyServiceWithoutSettings();
+        File.WriteAllText(Path.Combine(folder, "DEMUpdateService.Settings.json"),
+            $"{{ \"DemDirectory\": \".\", \"Updater\": {{ \"AppcastUrl\": \"http://127.0.0.1:{port}/appcast.xml\", \"RetryDelay\": \"00:00:01\" }} }}");
+        using var appcast = Process.Start(new ProcessStartInfo(Path.Combine(Stubs, "appcast", "serve.sh"), port.ToString()) { UseShellExecute = false })!;
+        try
+        {
+            var (exitCode, output, _) = RunService(folder, "19045", 8000, agentVersion: "1.0.0");
+
+            Assert.Equal(-1, exitCode); // still running
+            Assert.Contains("Started installer", output);
+            Assert.StartsWith("BelneVan ADEM Agent 2.0.0 installed", File.ReadAllText(Path.Combine(folder, "agent-installed.txt")));
+        }
+        finally
+        {
+            appcast.Kill();
+        }
+    }
+
+    [Fact]
+    public void Service_WithoutItsSettingsFile_StopsAtStart()
+    {
+        var folder = CopyServiceWithoutSettings();
 
         var (exitCode, output, _) = RunService(folder, "19045");
         Assert.NotEqual(0, exitCode);
