@@ -51,7 +51,7 @@ namespace ConfigurationWizard
                 Location = FTUResource.FirstPage_Warning_Location,
                 MaximumSize = FTUResource.FirstPage_Warning_MaximumSize,
                 Size = FTUResource.FirstPage_Warning_Size,
-                AutoSize = true,
+                AutoSize = false, // a fixed box that wraps its lines (Mono's AutoSize keeps one line)
                 Visible = false
             };
             doNotShowCheckBox = new CheckBox
@@ -65,6 +65,8 @@ namespace ConfigurationWizard
             cancelButton = new Button { Text = FTUResource.CancelButtonText, Location = new Point(428, 160), Size = new Size(85, 27), DialogResult = DialogResult.Cancel };
 
             nextButton.Click += OnNext;
+            // Shown with Application.Run, not ShowDialog: the button's DialogResult alone does not close it.
+            cancelButton.Click += (sender, e) => Close();
             AcceptButton = nextButton;
             CancelButton = cancelButton;
             Controls.AddRange(new Control[] { logo, welcomeDescription, firstPageWarning, doNotShowCheckBox, nextButton, cancelButton });

@@ -66,9 +66,28 @@ public class ConfigurationWizardTests
 
             Assert.Equal("Add Account", wizard.Text);
             Assert.True(Find("FirstPage_Warning").Visible);
-            Assert.StartsWith("You are performing a first time", Find("FirstPage_Warning").Text);
+            var warning = Find("FirstPage_Warning");
+            Assert.StartsWith("You are performing a first time", warning.Text);
+            // the whole text fits its box, above the check box
+            Assert.True(TextRenderer.MeasureText(warning.Text, warning.Font, new System.Drawing.Size(warning.Width, 0), TextFormatFlags.WordBreak).Height <= warning.Height);
+            Assert.True(warning.Bottom <= Find("DoNotShow").Top);
             Assert.False(Find("DoNotShow").Visible);
         }
+    }
+
+    [Fact]
+    public void Wizard_CancelEndsTheApplicationRun()
+    {
+        // Esc clicks the form's CancelButton; the program shows the wizard with Application.Run.
+        var thread = new System.Threading.Thread(() =>
+        {
+            var wizard = new ConfiggurationWizBase();
+            wizard.Shown += (sender, e) => wizard.BeginInvoke(new Action(((Button)wizard.CancelButton).PerformClick));
+            Application.Run(wizard);
+        }) { IsBackground = true };
+        thread.SetApartmentState(System.Threading.ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(20000), "the wizard is still open after Cancel");
     }
 
     [Fact]
