@@ -10,5 +10,7 @@ if [ -z "${TEST_SH_DISPLAY:-}" ]; then
   export HOME="$(mktemp -d)" MONO_REGISTRY_PATH="$(mktemp -d)" TEST_SH_DISPLAY=1
   exec xvfb-run -a "$0" "$@"
 fi
+# A system tray on the display: the tray icon of part 003 is then really embedded, as on a desktop.
+trayer > /dev/null 2>&1 &
 dotnet build BelneVanClient.slnx
 dotnet test BelneVanClient.slnx --no-build -m:1 "$@"

@@ -62,7 +62,7 @@ internal sealed class AnalyticsProcessClient : AnalyticClient
 
     protected override void OnExit()
     {
-        SystemTrayApplicationContext.Instance?.Exit();
+        SystemTrayApplicationContext.Instance?.PostExit();
     }
 
     public async Task AcknowledgeNotification(string uuid)

@@ -11,10 +11,13 @@ internal class SystemTrayApplicationContext : ApplicationContext
 {
     private readonly NotifyIcon trayIcon;
     private readonly CancellationTokenSource tokenSource;
+    private readonly SynchronizationContext uiContext;
     public static SystemTrayApplicationContext? Instance;
 
     internal SystemTrayApplicationContext(IHost host)
     {
+        // Built on the UI thread: the tray icon and Application.Exit must be used from it.
+        uiContext = new WindowsFormsSynchronizationContext();
         tokenSource = new CancellationTokenSource();
         var stoppingToken = tokenSource.Token;
 
@@ -58,6 +61,11 @@ internal class SystemTrayApplicationContext : ApplicationContext
     {
         Exit();
     }
+
+    /// <summary>
+    /// Exit as the Exit menu runs it, on the UI thread, for a request that arrives on another thread.
+    /// </summary>
+    public void PostExit() => uiContext.Post(_ => Exit(), null);
 
     public void Exit()
     {

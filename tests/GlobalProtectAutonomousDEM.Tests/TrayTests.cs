@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
@@ -25,6 +26,7 @@ public sealed class TrayTests : IDisposable
     private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
     private readonly CancellationTokenSource stop = new();
     private readonly RuntimeSettings settings;
+    private readonly AnalyticServer server;
     private readonly IHost host;
     private readonly AnalyticsProcessClient client;
 
@@ -33,7 +35,7 @@ public sealed class TrayTests : IDisposable
         Directory.CreateDirectory(folder);
         Directory.SetCurrentDirectory(folder);
         settings = new RuntimeSettings(RegistryHive.LocalMachine, "Data Source=" + Path.Combine(folder, "a.db"), TimeSpan.FromDays(1), "c.json");
-        var server = new AnalyticServer(NullLogger<AnalyticServer>.Instance, settings, new AnalyticServer.Options(AnalyticClient.PipeName));
+        server = new AnalyticServer(NullLogger<AnalyticServer>.Instance, settings, new AnalyticServer.Options(AnalyticClient.PipeName));
         _ = server.Run(stop.Token);
 
         host = ((IHostBuilder)ProgramType.GetMethod("ConfigureBuilder", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!).Build();
@@ -141,5 +143,27 @@ public sealed class TrayTests : IDisposable
                               .Contains($"toast-notification[{notification.Uuid}] that will expire in {period}"));
         if (shown) await Until(() => ShownToasts().Length == 1);
         Assert.Equal(shown ? new[] { "CPU is high" } : [], ShownToasts());
+    }
+
+    [Fact]
+    public async Task ShutDownOf004_EndsTheTrayProgram()
+    {
+        using (var key = Registry.LocalMachine.CreateSubKey(RegistryStore.DemKeyPath)) key.SetValue("SelfServeEnabled", "1");
+        using var tray = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "GlobalProtectAutonomousDEM.exe")) { UseShellExecute = false })!;
+        try
+        {
+            // sent again until the tray has connected; each request must be answered (004 logs a failure otherwise)
+            for (var i = 0; i < 60 && !tray.WaitForExit(500); i++)
+            {
+                var shutDown = server.ShutDown(CancellationToken.None);
+                Assert.Same(shutDown, await Task.WhenAny(shutDown, Task.Delay(5000)));
+                await shutDown;
+            }
+            Assert.True(tray.WaitForExit(5000), "the tray still runs");
+        }
+        finally
+        {
+            if (!tray.HasExited) tray.Kill();
+        }
     }
 }
