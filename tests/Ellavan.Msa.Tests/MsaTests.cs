@@ -64,6 +64,18 @@ public sealed class MsaCollection : ICollectionFixture<MsaFixture>
 [Collection("MSA")]
 public sealed class ConfigurationTests
 {
+    [Fact]
+    public void TrayIconResource_IsOfTheTypeMsaClientCastsTo()
+    {
+        // WPF cannot run here: the compiled XAML (BAML) names the type created for the resource "NotifyIcon",
+        // which MsaClient.TaskbarIcon casts to Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.
+        using (var resources = new System.Resources.ResourceReader(typeof(MsaController).Assembly.GetManifestResourceStream("Ellavan.Msa.g.resources")))
+        {
+            resources.GetResourceData("src/core/apiv1/msa/msaclient.baml", out _, out var baml);
+            Assert.Contains("Hardcodet.Wpf.TaskbarNotification.TaskbarIcon", Encoding.UTF8.GetString(baml));
+        }
+    }
+
     [Theory]
     [InlineData("clinique.clinicportal.example", "clinique", "clinicportal.example")]
     [InlineData(".example", ".example", "example")]
@@ -164,7 +176,7 @@ public sealed class RequestTests
 
         var read = Execute<ApiV1.GetCertificatePublicKeyResponse>(new ApiV1.GetCertificatePublicKeyRequest { Thumbprint = fixture.Certificate.Thumbprint });
         Assert.Equal("Test Doctor", read.Certificate);
-        Assert.Equal(fixture.Certificate.GetEffectiveDateString(), read.Expiration);
+        Assert.Equal(fixture.Certificate.GetExpirationDateString(), read.Expiration);
     }
 
     [Theory]

@@ -5,8 +5,8 @@ namespace Ellavan.Core.ApiV1
     public class SignTokenWithCertificateKeyRequest : BaseMsaRequest
     {
         /// <summary>
-        /// This and SignMessageWithCertificateKeyRequest both use the MSA_DSQ_EncryptMessage
-        /// operation.
+        /// Uses the MSA_DSQ_EncryptToken operation; SignMessageWithCertificateKeyRequest uses
+        /// MSA_DSQ_EncryptMessage.
         /// </summary>
         public SignTokenWithCertificateKeyRequest() : base(MsaRegisteredOperation.MSA_DSQ_EncryptToken)
         { }
