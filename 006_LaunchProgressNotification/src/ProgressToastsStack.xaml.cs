@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 
 namespace LaunchProgressNotification
@@ -12,6 +13,16 @@ namespace LaunchProgressNotification
             this.InitializeComponent();
             this.DataContext = notifier;
             this.SizeChanged += (s, e) => this.PlaceAtBottomRight();
+            // A close from the title bar or the taskbar takes the close-all path: the notifier then
+            // closes this window itself and builds a new one for the next launch.
+            this.Closing += (s, e) =>
+            {
+                if (notifier.ProgressNotifications.Count > 0)
+                {
+                    e.Cancel = true;
+                    this.Dispatcher.BeginInvoke(new Action(() => notifier.CloseAllLaunchCommand.Execute(null)));
+                }
+            };
         }
 
         public void Restore()
