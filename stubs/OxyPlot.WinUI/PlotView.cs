@@ -1,4 +1,4 @@
-// Compile-only stand-in for the OxyPlot.WinUI package (not served here), used when the
+// Compile-only stand-in for the H.OxyPlot.WinUI package (not served here), used when the
 // self-serve window (part 005) is compiled off Windows; on Windows the project takes the real
 // package. It has the members the window's code calls; nothing of it runs here.
 using System;
