@@ -115,10 +115,11 @@ public class UpdaterServiceUtilityTests
     [Fact]
     public void LaunchProcess_RunsInItsFolderAndWaits()
     {
-        var folder = TempFolder();
+        var folder = Path.Combine(TempFolder(), "Program Files"); // a space, as under the program files folder
+        Directory.CreateDirectory(folder);
         var script = Path.Combine(folder, "setup.sh");
         File.WriteAllText(script, "#!/bin/sh\nsleep 0.3; pwd > ran.txt; echo \"$1\" >> ran.txt\n");
-        System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+        System.Diagnostics.Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
         Assert.True(LaunchProcess.LaunchProcessInLoggedInUserContext(script, "quiet"));
         Assert.Equal(new[] { folder, "quiet" }, File.ReadAllLines(Path.Combine(folder, "ran.txt")));
     }

@@ -61,9 +61,9 @@ namespace UpdaterServiceUtility.ProcessLaunch
                                                         ref duplicateTokenHandle))
                     return false;
 
-                // With a null application name the command line is parsed, so an unquoted path
-                // with spaces can be split at the first space.
-                var processCreated = AppLaunchApis.CreateProcessAsUser(duplicateTokenHandle, null, processFilePath + " " + arguments,
+                // With a null application name the command line is parsed, so the path is quoted
+                // to keep one with spaces whole.
+                var processCreated = AppLaunchApis.CreateProcessAsUser(duplicateTokenHandle, null, "\"" + processFilePath + "\" " + arguments,
                                        ref securityAttributes,
                                        ref securityAttributes, false, 0,
                                        IntPtr.Zero, updaterDir, ref startupInfo, out processInformation);
