@@ -116,7 +116,7 @@ internal sealed partial class AnalyticEngine
             MemoryUsageAnalyser.Create(LoggerFactory, configuration.MemoryUsage),
             WifiQualityAnalyser.Create(LoggerFactory, configuration.WifiQualityAnalyserConfiguration, () => new DataStore(settings.DataStoreOptions)),
             WifiConnectionAnalyser.Create(LoggerFactory, configuration.WifiConnectionAnalyserConfiguration, () => new DataStore(settings.DataStoreOptions)),
-            InternetConnectionAnalyser.Create(LoggerFactory, configuration.InternetConnectionAnalyserConfiguration, () => new DataStore(settings.DataStoreOptions), () => new RegistryStore(RegistryHive.LocalMachine))
+            InternetConnectionAnalyser.Create(LoggerFactory, configuration.InternetConnectionAnalyserConfiguration, () => new DataStore(settings.DataStoreOptions), () => new RegistryStore(settings.RegistryHive))
         };
     }
 
@@ -167,7 +167,7 @@ internal sealed partial class AnalyticEngine
                 // limits hold across restarts.
                 var timeSet = new NotificationTimeSet(() => new DataStore(Settings.DataStoreOptions));
 
-                var cts = new CancellationTokenSource(TimeoutDataStore);
+                using var cts = new CancellationTokenSource(TimeoutDataStore);
 
                 await timeSet.Load(cts.Token);
 

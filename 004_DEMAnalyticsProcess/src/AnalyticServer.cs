@@ -60,9 +60,9 @@ namespace DEMAnalyticsProcess
                     var cr = AcceptClients(outbounds, stoppingToken);
                     var ro = outbounds.Run(stoppingToken);
 
-                    // Both loops must finish; a fault in either ends the attempt and disposes the
-                    // outbound through the using declaration.
-                    await Task.WhenAll(cr, ro);
+                    // The first loop to end ends the attempt: a fault in either is rethrown here and
+                    // the outbound is disposed through the using declaration.
+                    await await Task.WhenAny(cr, ro);
                 }
                 catch (Exception error)
                 {
@@ -121,9 +121,8 @@ namespace DEMAnalyticsProcess
         }
 
         /// <summary>
-        /// Being async void, any exception after the first await, including the TimeoutException
-        /// below, is not seen by the caller and surfaces on the synchronization context or thread
-        /// pool instead.
+        /// Being async void, no exception after the first await would be seen by the caller, so
+        /// every failure, a timeout included, is logged here.
         /// </summary>
         public async void RequestLatestMeasurement()
         {
@@ -148,9 +147,9 @@ namespace DEMAnalyticsProcess
                         await Publish(measurement, ctsInvoke.Token);
                 }
             }
-            catch (TaskCanceledException error)
+            catch (Exception error)
             {
-                throw new TimeoutException("Timeout occurred while handling latest measurement request.", error);
+                Logger.LogError(error, "{name} caught error while handling latest measurement request.", Name);
             }
         }
 

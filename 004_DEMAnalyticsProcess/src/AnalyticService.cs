@@ -55,7 +55,8 @@ namespace DEMAnalyticsProcess
                 var windowsAgentTask = analyticServerProxy.Run(stoppingToken);
                 var analyticServerTask = analyticServer.Run(stoppingToken);
 
-                await Task.WhenAll(windowsAgentTask, analyticServerTask);
+                // A fault in either loop ends the wait at once, without waiting for the other one.
+                await await Task.WhenAny(windowsAgentTask, analyticServerTask);
 
                 Logger.LogInformation("Process stopped gracefully.", DateTime.UtcNow);
             }

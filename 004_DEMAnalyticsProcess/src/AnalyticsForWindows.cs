@@ -73,7 +73,8 @@ public sealed class WindowsAgentProxy : IWindowsAgentProxy, IAnalyticsForWindows
                 await o.Run(stoppingToken);
                 
                 // if we ever let the OutboundConnection finish, it must be because we are cancelling or the channel has failed.
-                // Either way we do not need it any more and will dispose it.
+                // Either way we do not need it any more and will dispose it; replies skip it from now on.
+                outbound = null;
             }
             catch (Exception e)
             {

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Win32;
 using BelneVan.Adem.Agents.Core;
@@ -211,6 +212,34 @@ public sealed class AnalyticsProcessTests : IDisposable
         if (expected > 0) await Until(() => StoredNotifications().Result.Length >= expected);
         await Task.Delay(300);
         Assert.Equal(expected, (await StoredNotifications()).Length);
+    }
+
+    [Fact]
+    public async Task LatestMeasurementRequest_WithAnUnreadableStore_LeavesTheProcessRunning()
+    {
+        // The program itself, with its working directory under this folder as HOME.
+        var workingDirectory = Path.Combine(folder, ".local", "share", "BelneVan", "DEM", "DEMAnalyticsProcess");
+        Directory.CreateDirectory(workingDirectory);
+        File.WriteAllText(Path.Combine(workingDirectory, "analytics.db"), "not a database");
+        var start = new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "DEMAnalyticsProcess.exe"))
+        {
+            UseShellExecute = false, RedirectStandardOutput = true
+        };
+        start.EnvironmentVariables["HOME"] = folder;
+        using var process = Process.Start(start)!;
+        var client = new TestClient();
+        client.Start(); // asks for the latest measurement on connecting, as the tray does
+        _ = client.Run(stop.Token);
+        await Until(() => client.Connected);
+        await Task.Delay(1500);
+        try
+        {
+            Assert.False(process.HasExited);
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill();
+        }
     }
 
     [Fact]
