@@ -106,7 +106,7 @@ public sealed class ArgumentServer : IArgumentParser
 
     private static string ConstructPipeName()
     {
-        var windowsIdentity = WindowsIdentity.GetCurrent() ?? throw new Exception("Failed to retrieve the Windows identity of the current user.");
+        using var windowsIdentity = WindowsIdentity.GetCurrent() ?? throw new Exception("Failed to retrieve the Windows identity of the current user.");
         var sid = windowsIdentity.User ?? throw new Exception($"Failed to retrieve SID from user {windowsIdentity}.");
 
         // The user's SID is part of the name, so launches from different users on one machine

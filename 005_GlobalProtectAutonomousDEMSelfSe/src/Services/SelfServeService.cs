@@ -48,12 +48,15 @@ internal sealed class SelfServeService : BackgroundService
 			{
 				// All three loops start before the await, so they run at the same time instead of
 				// one after another.
-				var argTask = ArgumentServer.Run(stoppingToken);
-				var analyticsTask = Analytics.Run(stoppingToken);
-				var significantEventsTask = SignificantEventMonitor.Run(stoppingToken);
+				using var attempt = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+				var argTask = ArgumentServer.Run(attempt.Token);
+				var analyticsTask = Analytics.Run(attempt.Token);
+				var significantEventsTask = SignificantEventMonitor.Run(attempt.Token);
 
-				// WhenAll waits for all three to finish and then rethrows the first failure, so a
+				// The first loop to end stops the other two; WhenAll then rethrows the failure, so a
 				// fault in one triggers a restart of all.
+				await Task.WhenAny(argTask, analyticsTask, significantEventsTask);
+				attempt.Cancel();
 				await Task.WhenAll(argTask, analyticsTask, significantEventsTask);
 			}
 			catch (Exception ex)

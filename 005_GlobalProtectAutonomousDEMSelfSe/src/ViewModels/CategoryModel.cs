@@ -325,7 +325,7 @@ public abstract partial class CategoryModel : ObservableObject
                 Recommendations.Assign(evaluation.Recommendations);
             }
 
-            plot.Annotations.Add(CreateChartCursor(DateTimeAxis, selectedMeasurement));
+            plot.Annotations.Add(CreateChartCursor(VerticalAxis, selectedMeasurement));
 
             return;
         }
@@ -350,7 +350,7 @@ public abstract partial class CategoryModel : ObservableObject
                 Recommendations.Assign(evaluation.Recommendations);
             }
 
-            plot.Annotations.Add(CreateChartCursor(DateTimeAxis, lastMeasurement));
+            plot.Annotations.Add(CreateChartCursor(VerticalAxis, lastMeasurement));
         }
     }
 
@@ -566,14 +566,14 @@ public abstract partial class CategoryModel : ObservableObject
         return plot;
     }
 
-    private static Annotation CreateChartCursor(DateTimeAxis? dateTimeAxis, AnalyticMeasurementSnapshot measurement)
+    private static Annotation CreateChartCursor(Axis? verticalAxis, AnalyticMeasurementSnapshot measurement)
     {
         var annotation = new LineAnnotation()
         {
             Type = LineAnnotationType.Vertical,
             X = DateTimeAxis.ToDouble(measurement.Timestamp.ToLocalTime()),
-            MaximumY = dateTimeAxis?.AbsoluteMaximum ?? 100.0,
-            MinimumY = dateTimeAxis?.AbsoluteMinimum ?? 0.0,
+            MaximumY = verticalAxis?.AbsoluteMaximum ?? 100.0,
+            MinimumY = verticalAxis?.AbsoluteMinimum ?? 0.0,
             ClipByXAxis = false,
             ClipByYAxis = false,
             Color = ColorChartCursor,
