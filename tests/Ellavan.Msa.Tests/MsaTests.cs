@@ -137,6 +137,30 @@ public sealed class ConfigurationTests
         }
     }
 
+    [Fact]
+    public void AcronymPrompt_ClosedWithoutAnAcronym_IsNotShownAgainAtOnce()
+    {
+        MsaConfigManager.setAcronymPersistance("");
+        var prompts = new List<System.Windows.Forms.Form>();
+        var load = new Thread(() => new MsaController()) { IsBackground = true };
+        load.SetApartmentState(ApartmentState.STA);
+        load.Start();
+        // The user closes each prompt, as long as one comes within five seconds of the last.
+        for (var i = 0; i < 50 && load.IsAlive && prompts.Count < 3; i++)
+        {
+            Thread.Sleep(100);
+            var prompt = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()
+                               .FirstOrDefault(f => f.IsHandleCreated && f.Visible && !prompts.Contains(f));
+            if (prompt == null) continue;
+            prompts.Add(prompt);
+            prompt.BeginInvoke(new Action(prompt.Close));
+            i = 0;
+        }
+        var loaded = load.Join(5000);
+        MsaConfigManager.setAcronymPersistance("clinique.clinicportal.example");
+        Assert.Equal((true, 1), (loaded, prompts.Count));
+    }
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

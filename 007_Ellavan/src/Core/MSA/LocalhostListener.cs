@@ -32,7 +32,8 @@ namespace Ellavan.Core.MSA
                 _localhostListener.Prefixes.Add($"http://localhost:{Port}/");
                 _localhostListener.Start();
 
-                Thread responseProcessor = new Thread(ResponseThread);
+                // A background thread, so the endless loop does not keep the process from exiting.
+                Thread responseProcessor = new Thread(ResponseThread) { IsBackground = true };
                 responseProcessor.Start();
                 IsConnected = true;
                 // IsConnected is set first so that the status refresh shows the listener as up.

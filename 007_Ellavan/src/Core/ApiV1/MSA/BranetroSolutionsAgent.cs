@@ -198,7 +198,7 @@ namespace Ellavan.Core.ApiV1.MSA
             var promptValue = @"Veuillez entrer l'adresse de la clinique. ex: clinique.clinicportal.example";
             var windowTitle = @"Création du racourci vers ELLAVAN";
 
-            System.Windows.Forms.Form form = new System.Windows.Forms.Form();
+            using System.Windows.Forms.Form form = new System.Windows.Forms.Form();
             form.Width = 500;
             form.Height = 190;
             form.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
@@ -315,7 +315,7 @@ namespace Ellavan.Core.ApiV1.MSA
         {
             MsaConfig = MsaConfigManager.GetMsaConfig();
             // An empty acronym opens the prompt without launching the browser; closing the prompt
-            // stores "" again, so the prompt returns on the next load.
+            // stores "" again, so the prompt returns on the next load, not within this one.
             if (string.IsNullOrEmpty(MsaConfig.msaUserConfig.Acronym))
                 ChangeAcronym(false);
             // When the machine is session specific the identifier gets the Windows session id
@@ -326,8 +326,12 @@ namespace Ellavan.Core.ApiV1.MSA
         public void ChangeAcronym(bool launchEllavanCallBack = true)
         {
             // The acronym is persisted before reloading so that ClientTag and MsaIdentifier
-            // reflect the new value.
-            MsaConfigManager.setAcronymPersistance(windowForm.PromptForClinicAcronym());
+            // reflect the new value. A closed prompt ("") is stored without a reload, which would
+            // open the prompt again at once.
+            var acronym = windowForm.PromptForClinicAcronym();
+            MsaConfigManager.setAcronymPersistance(acronym);
+            if (acronym == "")
+                return;
             loadMsaConfigs();
             if (launchEllavanCallBack)
             {
