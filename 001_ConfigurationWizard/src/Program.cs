@@ -23,7 +23,6 @@ namespace ConfigurationWizard
             // unchanged.
             string title = Path.Combine(Path.GetTempPath(), AppDomain.CurrentDomain.FriendlyName);
             title = title.Replace(".exe", ".txt");
-            System.Diagnostics.Trace.WriteLine("logFile = " + title);
 
             System.Diagnostics.TextWriterTraceListener traceListener = new System.Diagnostics.TextWriterTraceListener(title);
 
@@ -38,6 +37,7 @@ namespace ConfigurationWizard
 
             // Turn on AutoFlush.
             System.Diagnostics.Trace.AutoFlush = true;
+            System.Diagnostics.Trace.WriteLine("logFile = " + title);
         }
 
 
@@ -131,11 +131,10 @@ namespace ConfigurationWizard
                 {
                     Object StorefrontsPolicy = regMachinePolicy.GetValue("Storefronts");
 
-                    // The value must be a registry string. Another kind, such as a DWORD, fails
-                    // the cast and throws here.
-                    if (StorefrontsPolicy != null && (false == string.IsNullOrEmpty((string)StorefrontsPolicy)))
+                    // Any kind of value counts as set when its text is not empty, a DWORD included.
+                    if (StorefrontsPolicy != null && (false == string.IsNullOrEmpty(Convert.ToString(StorefrontsPolicy))))
                     {
-                        System.Diagnostics.Trace.WriteLine("IsStorefrontPolicyAvailable is set to true. Location SOFTWARE\\Policies\\Obrotro\\{0}\\User\\Receiver");
+                        System.Diagnostics.Trace.WriteLine(string.Format("IsStorefrontPolicyAvailable is set to true. Location SOFTWARE\\Policies\\Obrotro\\{0}\\User\\Receiver", rdpSessID));
                         return true;
                     }
                 }
@@ -150,7 +149,7 @@ namespace ConfigurationWizard
                     for (int i = 0; i < 10; i++)
                     {
                         String item = String.Format("store{0}", i);
-                        if (!string.IsNullOrEmpty((string)(regMachinePolicy.GetValue(item))))
+                        if (!string.IsNullOrEmpty(Convert.ToString(regMachinePolicy.GetValue(item))))
                         {
                             System.Diagnostics.Trace.WriteLine("IsStorefrontPolicyAvailable is set to true. Location HKCU\\Software\\Policies\\Obrotro\\Receiver\\Sites ");
                             return true;
