@@ -50,7 +50,7 @@ public sealed class WindowsBackgroundService(IServiceProvider serviceProvider, I
 
     private bool IsWin10Release1809OrLater()
     {
-        RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+        using RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
         if (key == null)
         {
             // A missing version key counts as incompatible and disables the service.
