@@ -46,7 +46,16 @@ internal class SystemTrayApplicationContext : ApplicationContext
 
     private async Task Run(IHost host, CancellationToken stoppingToken)
     {
-        await host.RunAsync(stoppingToken);
+        try
+        {
+            await host.RunAsync(stoppingToken);
+        }
+        catch (Exception e)
+        {
+            // Nothing awaits this task: a failed host is logged here, and the tray ends with it.
+            Serilog.Log.Error(e, "Host stopped forcibly by error '{message}' - system-tray exits.", e.Message);
+            PostExit();
+        }
     }
 
     private void OnLaunch(object? sender, EventArgs e)
