@@ -48,7 +48,12 @@ public static partial class Basic
                                                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         try
         {
-            await stream.WaitForConnectionAsync(token);
+            // Mono's wait does not end on the token once it has begun; disposing the stream ends it, so a
+            // stopped server takes no further client.
+            using (token.Register(stream.Dispose))
+            {
+                await stream.WaitForConnectionAsync(token);
+            }
         }
         catch
         {
