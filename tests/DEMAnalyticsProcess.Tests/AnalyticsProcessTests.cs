@@ -227,13 +227,13 @@ public sealed class AnalyticsProcessTests : IDisposable
         };
         start.EnvironmentVariables["HOME"] = folder;
         using var process = Process.Start(start)!;
-        var client = new TestClient();
-        client.Start(); // asks for the latest measurement on connecting, as the tray does
-        _ = client.Run(stop.Token);
-        await Until(() => client.Connected);
-        await Task.Delay(1500);
         try
         {
+            var client = new TestClient();
+            client.Start(); // asks for the latest measurement on connecting, as the tray does
+            _ = client.Run(stop.Token);
+            await Until(() => client.Connected);
+            await Task.Delay(1500);
             Assert.False(process.HasExited);
         }
         finally
