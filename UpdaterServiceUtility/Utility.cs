@@ -102,7 +102,7 @@ namespace UpdaterServiceUtility
             WinApi.SendMessageTimeout(hWnd,
                 (uint)WinApi.Messages.WM_COPYDATA,
                 (IntPtr)wParam, lParam,
-                WinApi.SendMessageTimeoutFlags.SMTO_ABORTIFHUNG, 1000, out result);
+                WinApi.SendMessageTimeoutFlags.SMTO_ABORTIFHUNG, Constants.SENDMESSAGE_TIMEOUT, out result);
             return result;
         }
         #endregion

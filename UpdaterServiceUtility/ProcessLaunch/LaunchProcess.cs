@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using UpdaterServiceUtility.Models;
 using UtilityDotNet;
 
 namespace UpdaterServiceUtility.ProcessLaunch
@@ -70,9 +71,8 @@ namespace UpdaterServiceUtility.ProcessLaunch
 
                 if (processCreated)
                 {
-                    // UInt32.MaxValue is INFINITE, so this blocks until the launched process
-                    // exits.
-                    AppLaunchApis.WaitForSingleObject(processInformation.hProcess, UInt32.MaxValue);
+                    // An infinite timeout: this blocks until the launched process exits.
+                    AppLaunchApis.WaitForSingleObject(processInformation.hProcess, Constants.InfiniteTimeout);
                 }
                 return processCreated;
             }

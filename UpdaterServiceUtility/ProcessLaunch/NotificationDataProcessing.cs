@@ -29,9 +29,7 @@ namespace UpdaterServiceUtility.ProcessLaunch
                 var encodedBytes = Convert.FromBase64String(argument);
                 string decodedString = Encoding.UTF8.GetString(encodedBytes);
 
-                var notificationData = JsonConvert.DeserializeObject<NotificationData>(decodedString);
-
-                return notificationData;
+                return JsonConvert.DeserializeObject<NotificationData>(decodedString);
             }
             catch (Exception)
             {
