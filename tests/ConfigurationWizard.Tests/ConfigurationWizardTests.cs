@@ -10,7 +10,7 @@ using Xunit;
 
 public class ConfigurationWizardTests
 {
-    private static readonly Type ProgramType = typeof(ConfiggurationWizBase).Assembly.GetType("ConfigurationWizard.Program");
+    private static readonly Type ProgramType = typeof(ConfigurationWizBase).Assembly.GetType("ConfigurationWizard.Program");
     private const string SitesPath = @"Software\Policies\Obrotro\Receiver\Sites";
 
     private static uint SessionId()
@@ -51,7 +51,7 @@ public class ConfigurationWizardTests
     [Fact]
     public void Wizard_ArgumentMethodsChangeTheWindow()
     {
-        using (var wizard = new ConfiggurationWizBase())
+        using (var wizard = new ConfigurationWizBase())
         {
             wizard.Show();
             Control Find(string name) => wizard.Controls.Find(name, false).Single();
@@ -81,7 +81,7 @@ public class ConfigurationWizardTests
         // Esc clicks the form's CancelButton; the program shows the wizard with Application.Run.
         var thread = new System.Threading.Thread(() =>
         {
-            var wizard = new ConfiggurationWizBase();
+            var wizard = new ConfigurationWizBase();
             wizard.Shown += (sender, e) => wizard.BeginInvoke(new Action(((Button)wizard.CancelButton).PerformClick));
             Application.Run(wizard);
         }) { IsBackground = true };

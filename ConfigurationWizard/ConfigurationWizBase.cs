@@ -10,7 +10,7 @@ namespace ConfigurationWizard
     /// is the first product installed, and the "don't show again" check box), then a finish page.
     /// Its texts come from FTUResource; closing it ends the program.
     /// </summary>
-    public class ConfiggurationWizBase : Form
+    public class ConfigurationWizBase : Form
     {
         private readonly PictureBox logo;
         private readonly Label welcomeDescription;
@@ -20,7 +20,7 @@ namespace ConfigurationWizard
         private readonly Button cancelButton;
         private bool finishPage;
 
-        public ConfiggurationWizBase()
+        public ConfigurationWizBase()
         {
             Text = FTUResource.ObrotroReceiver;
             Icon = FTUResource.dazzleSmall;

@@ -13,7 +13,7 @@ namespace ConfigurationWizard
         /// <summary>
         /// Sets up tracing to a log file in the temp folder.
         /// </summary>
-        private static void initalizeTrace()
+        private static void InitializeTrace()
         {
             //Clearing past configurations
             System.Diagnostics.Trace.Listeners.Clear();
@@ -21,10 +21,10 @@ namespace ConfigurationWizard
             // The log is named after the executable and placed in the temp folder. For example,
             // Wizard.exe becomes %TEMP%\Wizard.txt. If the name has no ".exe", the path is left
             // unchanged.
-            string title = Path.Combine(Path.GetTempPath(), AppDomain.CurrentDomain.FriendlyName);
-            title = title.Replace(".exe", ".txt");
+            string logFile = Path.Combine(Path.GetTempPath(), AppDomain.CurrentDomain.FriendlyName);
+            logFile = logFile.Replace(".exe", ".txt");
 
-            System.Diagnostics.TextWriterTraceListener traceListener = new System.Diagnostics.TextWriterTraceListener(title);
+            System.Diagnostics.TextWriterTraceListener traceListener = new System.Diagnostics.TextWriterTraceListener(logFile);
 
             // Set up how the trace listener will identify itself in the trace log.
             traceListener.Name = "Logger";
@@ -37,7 +37,7 @@ namespace ConfigurationWizard
 
             // Turn on AutoFlush.
             System.Diagnostics.Trace.AutoFlush = true;
-            System.Diagnostics.Trace.WriteLine("logFile = " + title);
+            System.Diagnostics.Trace.WriteLine("logFile = " + logFile);
         }
 
 
@@ -123,13 +123,13 @@ namespace ConfigurationWizard
 
             // The session id is part of the path. For example, session 2 gives
             // SOFTWARE\Policies\...\2\User\Receiver.
-            using (RegistryKey regMachinePolicy = Registry.CurrentUser.OpenSubKey(
+            using (RegistryKey regUserPolicy = Registry.CurrentUser.OpenSubKey(
                 string.Format("SOFTWARE\\Policies\\Obrotro\\{0}\\User\\Receiver",
                                         rdpSessID)))
             {
-                if ((null != regMachinePolicy))
+                if ((null != regUserPolicy))
                 {
-                    Object StorefrontsPolicy = regMachinePolicy.GetValue("Storefronts");
+                    Object StorefrontsPolicy = regUserPolicy.GetValue("Storefronts");
 
                     // Any kind of value counts as set when its text is not empty, a DWORD included.
                     if (StorefrontsPolicy != null && (false == string.IsNullOrEmpty(Convert.ToString(StorefrontsPolicy))))
@@ -140,16 +140,16 @@ namespace ConfigurationWizard
                 }
             }
 
-            using (RegistryKey regMachinePolicy = Registry.CurrentUser.OpenSubKey(@"Software\Policies\Obrotro\Receiver\Sites"))
+            using (RegistryKey regUserPolicy = Registry.CurrentUser.OpenSubKey(@"Software\Policies\Obrotro\Receiver\Sites"))
             {
-                if ((null != regMachinePolicy))
+                if ((null != regUserPolicy))
                 {
                     // Only store0 through store9 are checked. The first non-empty one is enough to
                     // report a policy.
                     for (int i = 0; i < 10; i++)
                     {
                         String item = String.Format("store{0}", i);
-                        if (!string.IsNullOrEmpty(Convert.ToString(regMachinePolicy.GetValue(item))))
+                        if (!string.IsNullOrEmpty(Convert.ToString(regUserPolicy.GetValue(item))))
                         {
                             System.Diagnostics.Trace.WriteLine("IsStorefrontPolicyAvailable is set to true. Location HKCU\\Software\\Policies\\Obrotro\\Receiver\\Sites ");
                             return true;
@@ -213,7 +213,7 @@ namespace ConfigurationWizard
         {
             // Tracing is set up first so the policy checks and mutex handling below are logged to
             // the file.
-            initalizeTrace();
+            InitializeTrace();
 
             bool created;
             // The "Local\" prefix scopes the mutex to the current logon session, so one copy runs
@@ -253,7 +253,7 @@ namespace ConfigurationWizard
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                ConfiggurationWizBase obj1 = new ConfiggurationWizBase();
+                ConfigurationWizBase wizard = new ConfigurationWizBase();
 
                 // Added to set the AddApp title
                 if (args.Length != 0)
@@ -262,7 +262,7 @@ namespace ConfigurationWizard
                     // three checks read the same argument, at most one of them applies per run.
                     if (args[0] == "StartedBySSP")
                     {
-                        obj1.setSSPTitle();
+                        wizard.setSSPTitle();
                     }
                 }
 
@@ -271,7 +271,7 @@ namespace ConfigurationWizard
                 {
                     if (args[0] == "StartedByReceiver")
                     {
-                        obj1.SetFirstTime();
+                        wizard.SetFirstTime();
                     }
                 }
 
@@ -280,15 +280,15 @@ namespace ConfigurationWizard
                 {
                     if (args[0] == "HideCheckbox")
                     {
-                        obj1.HideCheckBox();
+                        wizard.HideCheckBox();
                     }
                 }
 
                 // set the focus to the main window.
-                obj1.Focus();
+                wizard.Focus();
 
                 // Blocks until the wizard closes. The mutex stays owned for that whole time.
-                Application.Run(obj1);
+                Application.Run(wizard);
             }
 
             // Keeps the mutex referenced until Main ends, so the garbage collector cannot collect
