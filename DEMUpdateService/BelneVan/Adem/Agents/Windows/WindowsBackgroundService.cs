@@ -96,13 +96,11 @@ public sealed class WindowsBackgroundService(IServiceProvider serviceProvider, I
         {
             // Only the start type changes; SERVICE_NO_CHANGE and the null arguments keep the type,
             // error control, path, account and other settings.
-            uint noChange = WinApi.SERVICE_NO_CHANGE;
-            uint serviceDisabled = WinApi.SERVICE_DISABLED;
             if (!WinApi.ChangeServiceConfigW(
                     serviceHandle,
-                    noChange,
-                    serviceDisabled,
-                    noChange,
+                    WinApi.SERVICE_NO_CHANGE,
+                    WinApi.SERVICE_DISABLED,
+                    WinApi.SERVICE_NO_CHANGE,
                     null,
                     null,
                     null,
