@@ -24,8 +24,6 @@ public sealed class ExecutionEnvironment
     /// </summary>
     public static ExecutionEnvironment FromConfiguration()
     {
-        var registryHive = (int)RegistryHive.LocalMachine;
-
         var imageLocation = Assembly.GetExecutingAssembly().Location;
         var directoryName = Path.GetDirectoryName(imageLocation) ??
                             throw new Exception($"Failed to resolve directory name from '{imageLocation}'.");
@@ -41,6 +39,6 @@ public sealed class ExecutionEnvironment
         }
 
         buildDirName = Path.Join(buildDirName, SelfServeFileName);
-        return new ExecutionEnvironment((RegistryHive)registryHive, buildDirName);
+        return new ExecutionEnvironment(RegistryHive.LocalMachine, buildDirName);
     }
 }
