@@ -180,7 +180,7 @@ internal sealed partial class AnalyticEngine
         }
     }
 
-    private async void OnNotificationRequestReceived(object? send, NotificationRequestReceivedEventArgs args)
+    private async void OnNotificationRequestReceived(object? sender, NotificationRequestReceivedEventArgs args)
     {
         var request = args.Request;
 
@@ -199,7 +199,7 @@ internal sealed partial class AnalyticEngine
         }
     }
 
-    private async void OnShutDownRequestReceived(object? send, ShutDownRequestReceivedEventArgs args)
+    private async void OnShutDownRequestReceived(object? sender, ShutDownRequestReceivedEventArgs args)
     {
         Logger.LogInformation("{name} processes shut-down request.", Name);
 
