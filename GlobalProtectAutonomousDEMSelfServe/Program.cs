@@ -12,9 +12,7 @@ using Microsoft.Windows.AppLifecycle;
 using BelneVan.Adem.Agents.Core;
 using BelneVan.Adem.Agents.SelfServe;
 using Serilog;
-using Serilog.Core;
 using Serilog.Debugging;
-using Serilog.Events;
 using Serilog.Extensions.Hosting;
 using Serilog.Extensions.Logging;
 using Window = Microsoft.UI.Xaml.Window;
@@ -91,8 +89,6 @@ internal class Program
 
     private static IHostBuilder ConfigureBuilder()
     {
-        var @switch = new LoggingLevelSwitch(LogEventLevel.Information);
-
         // Passing no logger makes Microsoft logging write to the static Serilog Log.Logger; false
         // means the host does not dispose that logger on shutdown.
         return new HostBuilder().ConfigureAppConfiguration(
@@ -212,8 +208,6 @@ internal class Program
             // The activation args are captured first so they can be forwarded unchanged to the
             // primary instance.
             var args = AppInstance.GetCurrent().GetActivatedEventArgs();
-
-            var kind = args.Kind;
 
             var instance = AppInstance.FindOrRegisterForKey(InstanceKey);
 

@@ -130,7 +130,7 @@ namespace GlobalProtectAutonomousDEMSelfServe.Views
             return date + " at " + time;
         }
 
-        public static Brush TootipStatusToBrush(StatusType status)
+        public static Brush TooltipStatusToBrush(StatusType status)
         {
             // NotAvailable rows are drawn grey instead of in a status colour.
             if (status != StatusType.NotAvailable)

@@ -339,7 +339,7 @@ namespace GlobalProtectAutonomousDEMSelfServe.ViewModels
                 if (LegendMemoryChecked)
                 {
                     var points = measurements.
-                        Select(measurement => new DataPoint(DateTimeAxis.ToDouble(measurement.Timestamp.ToLocalTime()), (double)measurement.MemoryUsageMeasurement.Usage)).
+                        Select(measurement => new DataPoint(DateTimeAxis.ToDouble(measurement.Timestamp.ToLocalTime()), measurement.MemoryUsageMeasurement.Usage)).
                         ToArray();
 
                     var areaMemoryUsage = CreateMemoryUsageSeries();
@@ -356,7 +356,7 @@ namespace GlobalProtectAutonomousDEMSelfServe.ViewModels
                     var lineMemoryLimit = CreateThresholdSeries();
 
                     lineMemoryLimit.Points.AddRange(
-                        measurements.Select(m => new DataPoint(DateTimeAxis.ToDouble(m.Timestamp.ToLocalTime()), (double)m.MemoryUsageMeasurement.Threshold)));
+                        measurements.Select(m => new DataPoint(DateTimeAxis.ToDouble(m.Timestamp.ToLocalTime()), m.MemoryUsageMeasurement.Threshold)));
 
                     plot.Series.Add(lineMemoryLimit);
                 }
