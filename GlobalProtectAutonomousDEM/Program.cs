@@ -12,7 +12,6 @@ using BelneVan.Adem.Agents.SelfServe;
 using Windows.UI.Notifications;
 
 using Serilog;
-using Serilog.Events;
 
 using Microsoft.Toolkit.Uwp.Notifications;
 
@@ -112,8 +111,6 @@ internal static class Program
 
     private static IHostBuilder ConfigureBuilder()
     {
-        var logLevelSwitch = new Serilog.Core.LoggingLevelSwitch(initialMinimumLevel: LogEventLevel.Information);
-
         return new HostBuilder()
             .ConfigureAppConfiguration(((hostContext, configuration) =>
             {
