@@ -71,7 +71,7 @@ public sealed class ConfigurationTests
         // which MsaClient.TaskbarIcon casts to Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.
         using (var resources = new System.Resources.ResourceReader(typeof(MsaController).Assembly.GetManifestResourceStream("Ellavan.Msa.g.resources")))
         {
-            resources.GetResourceData("src/core/apiv1/msa/msaclient.baml", out _, out var baml);
+            resources.GetResourceData("core/apiv1/msa/msaclient.baml", out _, out var baml);
             Assert.Contains("Hardcodet.Wpf.TaskbarNotification.TaskbarIcon", Encoding.UTF8.GetString(baml));
         }
     }
