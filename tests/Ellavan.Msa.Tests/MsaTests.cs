@@ -295,7 +295,7 @@ public sealed class BusTests : IDisposable
             {
                 if (delivery.BasicProperties.CorrelationId == request.MessageID.ToString())
                 {
-                    reply = OshrisShit.DecryptMessage(delivery.Body.ToArray());
+                    reply = MessageHelper.DecryptMessage(delivery.Body.ToArray());
                     replied.Set();
                 }
             };
@@ -304,7 +304,7 @@ public sealed class BusTests : IDisposable
             var properties = channel.CreateBasicProperties();
             properties.CorrelationId = request.MessageID.ToString();
             properties.ReplyTo = replyQueue;
-            channel.BasicPublish("", MsaRabbitMQBus.GetQueueIdentifierFromMsaId(msaId), properties, OshrisShit.EncryptMessage(request));
+            channel.BasicPublish("", MsaRabbitMQBus.GetQueueIdentifierFromMsaId(msaId), properties, MessageHelper.EncryptMessage(request));
 
             Assert.True(replied.Wait(10000), "no reply");
             return NewtonsoftSerializer.DeserializeFromString<T>(reply);
@@ -343,7 +343,7 @@ public sealed class BusTests : IDisposable
     public void Reconnect_WithinFifteenSeconds_IsThrottled()
     {
         bus.Reconnect(msaId, "localhost");
-        Assert.Throws<ThrolleException>(() => bus.Reconnect(msaId, "localhost"));
+        Assert.Throws<ThrottleException>(() => bus.Reconnect(msaId, "localhost"));
         Assert.NotNull(bus.rabbitMqBus); // the connection is kept
     }
 }

@@ -25,7 +25,7 @@ namespace Ellavan.Core.ApiV1
 
         public T Get<T>(string field)
         {
-            return OshrisShit.ShittyGet<T>(Data, field);
+            return MessageHelper.GetValue<T>(Data, field);
         }
 
         public void Set<T>(string field, T value)

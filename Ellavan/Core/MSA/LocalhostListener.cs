@@ -66,7 +66,7 @@ namespace Ellavan.Core.MSA
 
         private static string GetResponsePage()
         {
-            string responsePage = @"
+            return @"
 <html>
 <head>
     <title></title>
@@ -74,7 +74,6 @@ namespace Ellavan.Core.MSA
 <body>Branetro Solutions - MSA Local Services</body>
 </html>
 ";
-            return responsePage;
         }
 
 

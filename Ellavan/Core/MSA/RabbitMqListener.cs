@@ -49,7 +49,7 @@ namespace Ellavan.Core.MSA
                         ShowAsConnected(endPoint);
                         return endPoint;
                     }
-                    catch (ThrolleException)
+                    catch (ThrottleException)
                     {
                         return null; // We don't want to swith connection for throtlling! it is not a bad route!
                     }
@@ -88,9 +88,9 @@ namespace Ellavan.Core.MSA
 
         private void InitMonitoringAndReconnection()
         {
-            RabbitMqSelfTestTimer rabbitMqSelfTestTimer1 = new RabbitMqSelfTestTimer(msaRabbitMQBus);
+            RabbitMqSelfTestTimer rabbitMqSelfTestTimer = new RabbitMqSelfTestTimer(msaRabbitMQBus);
             // The callback gets each self-test result, on a 45-second period.
-            rabbitMqSelfTestTimer1.Start(new TimeSpan(0, 0, 45), (HasReceivedResponse) =>
+            rabbitMqSelfTestTimer.Start(new TimeSpan(0, 0, 45), (HasReceivedResponse) =>
             {
                 // The tray is refreshed only when the result changes, not on every tick.
                 if (SelfMessageTestSuccessful != HasReceivedResponse)

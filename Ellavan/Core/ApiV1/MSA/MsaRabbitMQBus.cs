@@ -18,7 +18,7 @@ namespace Ellavan.Core.ApiV1.MSA
     {
         public IBus rabbitMqBus;
         
-        public DateTime LastReconnectAttemps;
+        public DateTime LastReconnectAttempt;
         public string MsaIdentifier;
         public Func<string, BaseMsaResponse> _consumerRequestHandler;
         
@@ -45,12 +45,12 @@ namespace Ellavan.Core.ApiV1.MSA
             {
                 var now = DateTime.Now;
                 // Reconnect attempts less than 15 seconds after the last Connect throw
-                // ThrolleException instead of tearing down the bus.
-                if (now > LastReconnectAttemps + new TimeSpan(0, 0, 15)) {
+                // ThrottleException instead of tearing down the bus.
+                if (now > LastReconnectAttempt + new TimeSpan(0, 0, 15)) {
                     Stop();
                     Connect(msaIdentifier, rabbitMqServer);
                 } else {
-                    throw new ThrolleException();
+                    throw new ThrottleException();
                 }
             }
 
@@ -67,7 +67,7 @@ namespace Ellavan.Core.ApiV1.MSA
 
             // The attempt time is stamped before connecting, so a failed connection still
             // throttles the next Reconnect.
-            LastReconnectAttemps = DateTime.Now;
+            LastReconnectAttempt = DateTime.Now;
             MsaIdentifier = msaIdentifier;
             
             //Create a new connection because of multiple inits (after a stop for example).
@@ -127,10 +127,10 @@ namespace Ellavan.Core.ApiV1.MSA
                 {
                     try
                     {
-                        var DecryptedMessageBody = OshrisShit.DecryptMessage(_bytes);
+                        var DecryptedMessageBody = MessageHelper.DecryptMessage(_bytes);
                         // The handler's response is encrypted and published to the ReplyTo queue
                         // with the request's own properties, so its CorrelationId is carried back.
-                        byte[] responseBodyBytes = OshrisShit.EncryptMessage(_consumerRequestHandler.Invoke(DecryptedMessageBody));
+                        byte[] responseBodyBytes = MessageHelper.EncryptMessage(_consumerRequestHandler.Invoke(DecryptedMessageBody));
 
                         lock(easyNetQLock)
                             rabbitMqBus.Advanced.Publish(Exchange.GetDefault(), routingKey: _properties.ReplyTo, mandatory: false, properties: _properties, body: responseBodyBytes);
@@ -151,7 +151,7 @@ namespace Ellavan.Core.ApiV1.MSA
         {
             var baseRequest = request as BaseMsaRequest;
 
-            using (ManualResetEvent ResumeTreadEvent = new ManualResetEvent(false))
+            using (ManualResetEvent ResumeThreadEvent = new ManualResetEvent(false))
             {
                 var MessageResponse = default(T);
 
@@ -170,9 +170,9 @@ namespace Ellavan.Core.ApiV1.MSA
                             // request's MessageID are ignored.
                             if (_properties.CorrelationId == baseRequest.MessageID.ToString())
                             {
-                                MessageResponse = Serialization.NewtonsoftSerializer.DeserializeFromString<T>(OshrisShit.DecryptMessage(_bytes));
+                                MessageResponse = Serialization.NewtonsoftSerializer.DeserializeFromString<T>(MessageHelper.DecryptMessage(_bytes));
 
-                                ResumeTreadEvent.Set();
+                                ResumeThreadEvent.Set();
                             }
                         });
 
@@ -185,12 +185,12 @@ namespace Ellavan.Core.ApiV1.MSA
                                 CorrelationId = baseRequest.MessageID.ToString(), 
                                 ReplyTo = ResponseQueue
                             },
-                            OshrisShit.EncryptMessage(baseRequest));
+                            MessageHelper.EncryptMessage(baseRequest));
                     }
 
                     // After TimeoutMs without a matching reply the wait ends and the default
                     // value, null, is returned rather than an exception thrown.
-                    ResumeTreadEvent.WaitOne(TimeoutMs);
+                    ResumeThreadEvent.WaitOne(TimeoutMs);
                     return MessageResponse;
                 }
                 catch (Exception ex)

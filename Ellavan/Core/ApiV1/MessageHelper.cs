@@ -15,13 +15,13 @@ namespace Ellavan.Core.ApiV1
     /// under AES-256-CBC with a random IV in front; the key is the SHA-256 of the agent's MSA_ID, which
     /// both ends read from the agent's computer configuration.
     /// </summary>
-    public static class OshrisShit
+    public static class MessageHelper
     {
         /// <summary>
         /// The Data value as <typeparamref name="T"/>: as stored, or, after a JSON round trip has turned
         /// it into another type (a long, a JObject...), converted back through JSON; default when absent.
         /// </summary>
-        public static T ShittyGet<T>(Dictionary<string, object> data, string field)
+        public static T GetValue<T>(Dictionary<string, object> data, string field)
         {
             if (data == null || !data.TryGetValue(field, out var value) || value == null)
             {
