@@ -146,13 +146,13 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public async Task ShutDownOf004_EndsTheTrayProgram()
+    public async Task ShutDownOfTheAnalyticsProcess_EndsTheTrayProgram()
     {
         using (var key = Registry.LocalMachine.CreateSubKey(RegistryStore.DemKeyPath)) key.SetValue("SelfServeEnabled", "1");
         using var tray = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "GlobalProtectAutonomousDEM.exe")) { UseShellExecute = false })!;
         try
         {
-            // sent again until the tray has connected; each request must be answered (004 logs a failure otherwise)
+            // sent again until the tray has connected; each request must be answered (the analytics process logs a failure otherwise)
             for (var i = 0; i < 60 && !tray.WaitForExit(500); i++)
             {
                 var shutDown = server.ShutDown(CancellationToken.None);
