@@ -57,12 +57,12 @@ namespace DEMAnalyticsProcess
 
                 try
                 {
-                    var cr = AcceptClients(outbounds, stoppingToken);
-                    var ro = outbounds.Run(stoppingToken);
+                    var acceptClientsTask = AcceptClients(outbounds, stoppingToken);
+                    var outboundsTask = outbounds.Run(stoppingToken);
 
                     // The first loop to end ends the attempt: a fault in either is rethrown here and
                     // the outbound is disposed through the using declaration.
-                    await await Task.WhenAny(cr, ro);
+                    await await Task.WhenAny(acceptClientsTask, outboundsTask);
                 }
                 catch (Exception error)
                 {

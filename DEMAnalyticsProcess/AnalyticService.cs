@@ -41,7 +41,7 @@ namespace DEMAnalyticsProcess
 
                 // Dependencies are resolved here instead of through the constructor, and a missing
                 // registration is raised as an error that terminates the process with exit code 1.
-                var analyticServerProxy = serviceProvider.GetService<IWindowsAgentProxy>()
+                var windowsAgentProxy = serviceProvider.GetService<IWindowsAgentProxy>()
                     ?? throw new InvalidOperationException("Unable to resolve service 'IWindowsAgentProxy'.");
                 var analyticServer = serviceProvider.GetService<IAnalyticServer>()
                     ?? throw new InvalidOperationException("Unable to resolve service 'IAnalyticServer'.");
@@ -52,7 +52,7 @@ namespace DEMAnalyticsProcess
                 // the engine state is restored.
                 await analyticEngine.Restore(stoppingToken);
 
-                var windowsAgentTask = analyticServerProxy.Run(stoppingToken);
+                var windowsAgentTask = windowsAgentProxy.Run(stoppingToken);
                 var analyticServerTask = analyticServer.Run(stoppingToken);
 
                 // A fault in either loop ends the wait at once, without waiting for the other one.
