@@ -30,8 +30,6 @@ public sealed class ArgumentServer : IArgumentParser
     {
         Logger = logger;
         Queue = queue;
-
-        var registryStore = new RegistryStore(runtimeSettings.RegistryHive);
     }
 
     public void ParseArguments(string[] arguments)

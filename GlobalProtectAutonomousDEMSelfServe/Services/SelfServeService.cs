@@ -30,8 +30,6 @@ internal sealed class SelfServeService : BackgroundService
 		ArgumentServer = argumentServer;
 		Analytics = analytics;
 		SignificantEventMonitor = significantEventMonitor;
-
-		var registryStore = new RegistryStore(runtimeSettings.RegistryHive);
 	}
 
 	protected override async Task ExecuteAsync(CancellationToken stoppingToken)
