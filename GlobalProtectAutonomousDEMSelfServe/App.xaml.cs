@@ -53,9 +53,9 @@ namespace GlobalProtectAutonomousDEMSelfServe
             {
                 try
                 {
-                    var l = sender.GetColorValue(Windows.UI.ViewManagement.UIColorType.Foreground);
-                    var d = sender.GetColorValue(Windows.UI.ViewManagement.UIColorType.Accent);
-                    await Svgs.Load(l, d);
+                    var foregroundColor = sender.GetColorValue(Windows.UI.ViewManagement.UIColorType.Foreground);
+                    var accentColor = sender.GetColorValue(Windows.UI.ViewManagement.UIColorType.Accent);
+                    await Svgs.Load(foregroundColor, accentColor);
                 }
                 catch (Exception e)
                 {
