@@ -59,7 +59,7 @@ public sealed class WindowsAgentProxy : IWindowsAgentProxy, IAnalyticsForWindows
                 Logger.LogInformation("{name} is starting...", Name);
 
                 // This will block until the Windows Agent connects or if we are cancelled:
-                using var o = await NamedPipeTools.Basic.StartClient<IAnalyticsForWindowsAgent, IWindowsAgent>(
+                using var connection = await NamedPipeTools.Basic.StartClient<IAnalyticsForWindowsAgent, IWindowsAgent>(
                     Logger,
                     Name,
                     options.PipeName,
@@ -67,10 +67,10 @@ public sealed class WindowsAgentProxy : IWindowsAgentProxy, IAnalyticsForWindows
                     stoppingToken);
                 
                 // when we ge here, we have successfully connected!
-                this.outbound = o;
+                this.outbound = connection;
                 
                 // Now we execute forever - or until the channel fails:
-                await o.Run(stoppingToken);
+                await connection.Run(stoppingToken);
                 
                 // if we ever let the OutboundConnection finish, it must be because we are cancelling or the channel has failed.
                 // Either way we do not need it any more and will dispose it; replies skip it from now on.
@@ -121,12 +121,12 @@ public sealed class WindowsAgentProxy : IWindowsAgentProxy, IAnalyticsForWindows
         using var cancellation = new CancellationTokenSource(CallTimeout);
         try
         {
-            Outbound<IWindowsAgent>? o;
+            Outbound<IWindowsAgent>? connection;
             // The reference is copied under the lock so the null check and the call below use the
             // same connection.
             lock (outboundLock)
             {
-                o = outbound;
+                connection = outbound;
             }
             
             Logger.LogInformation(
@@ -140,7 +140,7 @@ public sealed class WindowsAgentProxy : IWindowsAgentProxy, IAnalyticsForWindows
             // With no connection the reply is skipped and the success message is still logged.
             // WaitAsync only stops waiting after CallTimeout; it does not cancel the call that is
             // still in flight.
-            await (o?.Callback
+            await (connection?.Callback
                 .ReplyNotificationRequest(response)
                 .WaitAsync(cancellation.Token) ?? Task.CompletedTask);
             
@@ -252,14 +252,14 @@ public sealed class WindowsAgentProxy : IWindowsAgentProxy, IAnalyticsForWindows
         if (NotificationRequestReceived is null)
             return;
         
-        var eventArgsn = new NotificationRequestReceivedEventArgs(request);
+        var eventArgs = new NotificationRequestReceivedEventArgs(request);
         // Same per-handler isolation as Configure; a handler may answer later through
         // ReplyNotificationRequest.
         foreach (var handler in NotificationRequestReceived.GetInvocationList().Cast<EventHandler<NotificationRequestReceivedEventArgs>>())
         {
             try
             {
-                handler(this, eventArgsn);
+                handler(this, eventArgs);
             }
             catch (Exception e)
             {
