@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 using BelneVan.Adem.Agents.Core;
 using BelneVan.Adem.Agents.IO;
-using BelneVan.Adem.Agents.SelfServe;
 
 using Microsoft.UI.Dispatching;
 using System.Threading;
@@ -26,7 +25,7 @@ public sealed class ArgumentServer : IArgumentParser
 
     private DispatcherQueue Queue { get; }
 
-    public ArgumentServer(ILogger<ArgumentServer> logger, DispatcherQueue queue, RuntimeSettings runtimeSettings)
+    public ArgumentServer(ILogger<ArgumentServer> logger, DispatcherQueue queue)
     {
         Logger = logger;
         Queue = queue;

@@ -24,7 +24,7 @@ internal sealed class SelfServeService : BackgroundService
 
 	private SignificantEventMonitor SignificantEventMonitor { get; }
 
-	public SelfServeService(ILogger<SelfServeService> logger, ArgumentServer argumentServer, AnalyticsProcessClient analytics, SignificantEventMonitor significantEventMonitor, RuntimeSettings runtimeSettings)
+	public SelfServeService(ILogger<SelfServeService> logger, ArgumentServer argumentServer, AnalyticsProcessClient analytics, SignificantEventMonitor significantEventMonitor)
 	{
 		Logger = logger;
 		ArgumentServer = argumentServer;
