@@ -48,12 +48,14 @@ public static partial class Basic
                                                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         try
         {
-            // Mono's wait does not end on the token once it has begun; disposing the stream ends it, so a
-            // stopped server takes no further client.
+            // Mono's wait does not end on the token once it has begun; disposing the stream ends it unless
+            // another server stream of the pipe is open. A client accepted after the token was cancelled
+            // is let go, so a stopped server takes no further client.
             using (token.Register(stream.Dispose))
             {
                 await stream.WaitForConnectionAsync(token);
             }
+            token.ThrowIfCancellationRequested();
         }
         catch
         {
